@@ -1,0 +1,169 @@
+using CALDANIX;
+using ParserCertificate;
+using System;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+
+namespace RaltaDex
+{
+    public static class MyCertificateWork
+    {
+        private static bool ShowInfoAboutCheckCertificate(int indexOperation, out string state)
+        {
+            bool result = false;
+            string str = null;
+
+            switch (indexOperation)
+            {
+                case 0:
+                    result = true;
+                    state = "Сертификат валиден.";
+                    return result;
+                case 1:
+                    str = "Дата сертификата пользователя не валидна.";
+                    break;
+                case 2:
+                    str = "Подпись сертификата пользователя не валидна.";
+                    break;
+                case 3:
+                    str = "Дата сертификата УЦ не валидна.";
+                    break;
+                case 4:
+                    str = "Подпись сертификата УЦ не валидна.";
+                    break;
+                case 5:
+                    str = "Период действия СОС не валиден.";
+                    break;
+                case 6:
+                    str = "Подпись СОС не валидна.";
+                    break;
+                case 7:
+                    str = "Сертификат отозван.";
+                    break;
+                case 8:
+                    str = "Период действия СПС не валиден.";
+                    break;
+                case 9:
+                    str = "Подпись СПС не валидна.";
+                    break;
+                case 10:
+                    str = "Сертификат приостановлен.";
+                    break;
+            }
+
+            state = str;
+            
+
+            return result;
+
+        }
+
+        private static int CheckCertificate(byte[] cert, string certPathCA, string crl, string certSchemasDir)
+        {
+            byte[] CAcert = File.ReadAllBytes(certPathCA);
+            byte[] crlList = File.ReadAllBytes(crl);
+            var state = BHCertWorker.CheckCertificate(cert, CAcert, crlList, certSchemasDir, DateTime.Now);
+            return (int) state;
+        }
+
+        private static int CheckCertificate(byte[] cert, string certPathCA, string crl, string rsc, string certSchemasDir)
+        {
+            byte[] CAcert = File.ReadAllBytes(certPathCA);
+            byte[] crlList = File.ReadAllBytes(crl);
+            byte[] rscArray = File.ReadAllBytes(rsc);
+            var state = BHCertWorker.CheckCertificate(cert, CAcert, crlList, rscArray, certSchemasDir, DateTime.Now);
+            return (int)state;
+        }
+            
+
+        public static bool CheckCOK(out string state, byte[] cert, string pathCertificateCA, string pathCRL, string pathRSC, string certSchemasDir, bool sign_RSC)
+      {
+            bool result = false;
+            string stateInfo = "";
+
+            string certPathCA = pathCertificateCA;
+            string crl = pathCRL;
+            string certSchemasDirN = certSchemasDir;
+            string rsc = pathRSC;
+            try
+            {
+
+                if (sign_RSC)
+                {
+                    int pp = CheckCertificate(cert, certPathCA, crl, rsc, certSchemasDirN);
+                    result = ShowInfoAboutCheckCertificate(pp, out stateInfo);
+                }
+                else
+                {
+                    int pp = CheckCertificate(cert, certPathCA, crl, certSchemasDirN);
+                    result = ShowInfoAboutCheckCertificate(pp, out stateInfo);
+                }
+
+
+
+
+            }
+            catch (Exception)
+            {
+                state = "Не верный формат входных данных";
+                return result;
+            }
+          
+            state = stateInfo;
+            return result;
+
+      }
+
+
+
+
+
+
+
+        public static string GetSerialNumberCertificate(byte[] certCert)
+        {
+            X509Certificate2 cert = new X509Certificate2(certCert);
+            return cert.GetSerialNumberString();
+        }
+
+        public static string GetSerialNumberCertificate(string pathCertificate)
+        {
+            X509Certificate2 cert = new X509Certificate2(pathCertificate);
+            return cert.GetSerialNumberString();
+        }
+
+      
+
+        public static string GetNameUserCertificate(byte[] certCert)
+        {
+            string name = "";
+
+            X509Certificate2 cert = new X509Certificate2(certCert);
+
+
+            var parserCert = ParserCertificate.ParserCertificate.ParseCertificateSubject(cert.Subject);
+           
+                parserCert.TryGetValue("CN", out name);
+            
+            return name;
+
+        }
+
+        public static string GetNameUserCertificate(string pathCert)
+        {
+            
+
+            X509Certificate2 cert = new X509Certificate2(pathCert);
+
+            var parserCert = ParserCertificate.ParserCertificate.ParseCertificateSubject(cert.Subject);
+            string name = "";
+
+            parserCert.TryGetValue("CN", out name);
+
+            return name;
+        }
+
+
+
+    }
+}

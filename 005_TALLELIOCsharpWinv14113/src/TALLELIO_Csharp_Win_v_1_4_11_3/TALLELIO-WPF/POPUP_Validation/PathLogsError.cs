@@ -1,0 +1,41 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Windows.Controls;
+
+
+namespace RaltaDex
+{
+    public class PathLogsError : ValidationRule
+    {
+        public static bool cbLogError { get; set; }
+
+        public override ValidationResult Validate(object value, CultureInfo cultureInfo)
+        {
+            if (cbLogError)
+            {
+                string str = value as string;
+                if (str != null)
+                {
+                    str.Trim();
+                }
+                if (string.IsNullOrEmpty(str))
+                {
+                    return new ValidationResult(false, "Необходимо указать путь к журналу ошибок программы.");
+                }
+
+                // получаем существует ли дирректория, а также получаем имя файла
+                if (Directory.Exists(Path.GetDirectoryName(str)) & (!string.IsNullOrEmpty(Path.GetFileName(str))))
+                {
+                    return new ValidationResult(true, null);
+                }
+                else
+                {
+                    return new ValidationResult(false, "Необходимо указать правильный путь к журналу ошибок програмы.");
+                }
+            }
+            return new ValidationResult(true, null);
+
+        }
+    }
+}

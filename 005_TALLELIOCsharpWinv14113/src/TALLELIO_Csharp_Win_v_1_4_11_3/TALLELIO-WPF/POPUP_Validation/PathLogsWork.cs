@@ -1,0 +1,41 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Windows.Controls;
+
+
+namespace RaltaDex
+{
+    public class PathLogsWork : ValidationRule
+    {
+        public static bool cbLogWork { get; set; }
+
+        public override ValidationResult Validate(object value, CultureInfo cultureInfo)
+        {
+            if (cbLogWork)
+            {
+                string str = value as string;
+                if (str != null)
+                {
+                    str.Trim();
+                }
+                if (string.IsNullOrEmpty(str))
+                {
+                    return new ValidationResult(false, "Необходимо указать путь к журналу работы программы.");
+                }
+
+                // получаем существует ли дирректория, а также получаем имя файла
+                if (Directory.Exists(Path.GetDirectoryName(str)) & (!string.IsNullOrEmpty(Path.GetFileName(str))))
+                {
+                    return new ValidationResult(true, null);
+                }
+                else
+                {
+                    return new ValidationResult(false, "Необходимо указать правильный путь к журналу работы программы.");
+                }
+            }
+            return new ValidationResult(true, null);
+
+        }
+    }
+}

@@ -1,0 +1,43 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Windows.Controls;
+
+
+namespace RaltaDex
+{
+
+    public class PathRSC : ValidationRule
+    {
+        public static bool cbRSC { get; set; }
+
+        public override ValidationResult Validate(object value, CultureInfo cultureInfo)
+        {
+            if (cbRSC)
+            {
+                string str = value as string;
+                if (str != null)
+                {
+                    str.Trim();
+                }
+                if (string.IsNullOrEmpty(str))
+                {
+                    return new ValidationResult(false, "Необходимо указать путь к списку отозванных сертификатов.");
+                }
+
+                // получаем существует ли дирректория, а также получаем имя файла
+                if (Directory.Exists(Path.GetDirectoryName(str)) & (!string.IsNullOrEmpty(Path.GetFileName(str))))
+                {
+                    return new ValidationResult(true, null);
+                }
+                else
+                {
+                    return new ValidationResult(false, "Необходимо указать правильный путь к списку отозванных сертификатов.");
+                }
+            }
+
+            return new ValidationResult(true, null);
+
+        }
+    }
+}
