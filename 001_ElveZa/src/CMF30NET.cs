@@ -209,7 +209,7 @@ namespace CMF30NET
         {
             if (parameter == null)
                 return CALDANIX.CMF30_RESULT.CMF_NULL_PARAMETER;
-            if (pType == CALDANIX.ParametersType.PTTYPE_Error)
+            if (pType == CALDANIX.ParametersType.PTYPE_UNKNOWN)
                 return CALDANIX.CMF30_RESULT.CMF_PARAMETER_INCORRECT;
             return CMFSetPublicParameter(context, pType, parameter, (uint)parameter.Length);
         }
@@ -217,7 +217,7 @@ namespace CMF30NET
         public static CALDANIX.CMF30_RESULT CMFGetPublicParameter(IntPtr context, CALDANIX.ParametersType pType, out byte[] parameter)
         {
             parameter = null;
-            if (pType == CALDANIX.ParametersType.PTTYPE_Error)
+            if (pType == CALDANIX.ParametersType.PTYPE_UNKNOWN)
                 return CALDANIX.CMF30_RESULT.CMF_PARAMETER_INCORRECT;
 
             uint UploadSize;

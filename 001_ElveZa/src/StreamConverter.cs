@@ -3,8 +3,6 @@ using System.Threading;
 
 namespace Melnotro.Cryptography
 {
-    public delegate void BlockFinish(UInt64 bytes);
-
     interface IStreamConverter
     {
         void Add(byte[] data);

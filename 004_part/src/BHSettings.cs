@@ -188,7 +188,7 @@ namespace BHSettings
                 {
                     IPersonalStorage storage = new USBStorage(drive.Name);
                     string errorString = null;
-                    if (storage.CheckStorage(ref errorString))
+                    if (storage.CheckStorage(out errorString))
                     {
                         System.Security.Cryptography.X509Certificates.X509Certificate2 cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(storage.GetCertificate());
                         paths.Add(drive.Name + " (" + ParserCertificate.ParserCertificate.BuildCertificateInfo(cert) + ")");

@@ -2,6 +2,8 @@ using System;
 using System.Text;
 using CertAPINET;
 using CMF30NET;
+using CERTAPI_RESULT = BHCertAPINET.CERTAPI_RESULT;
+using PeriodValidity = BHCertAPINET.PeriodValidity;
 
 namespace CALDANIX
 {
@@ -19,7 +21,7 @@ namespace CALDANIX
             if (checkLastError == true)
             {
                 string certapiMessage = null;
-                CertAPI.CERTAPIGetLastError(ref certapiMessage);
+                CertAPI.CERTAPIGetLastError(out certapiMessage);
                 if (!string.IsNullOrEmpty(certapiMessage))
                 {
                     message = message + " Last error: " + certapiMessage;
@@ -31,7 +33,7 @@ namespace CALDANIX
 
         private static void LogAndCheck(string function, CERTAPI_RESULT certapiRes, string message)
         {
-            if (certapiRes != CERTAPI_RESULT.CERTAPI_S_OK)
+            if (certapiRes != CERTAPI_RESULT.CERTAPI_OK)
             {
                 StringBuilder sb = new StringBuilder();
                 sb.Append(function)
@@ -45,7 +47,7 @@ namespace CALDANIX
         }
         private static void LogAndCheck(string function, CMF30_RESULT cmfRes, string message)
         {
-            if (cmfRes != CMF30_RESULT.CMF_S_OK)
+            if (cmfRes != CMF30_RESULT.CMF_OK)
             {
                 Error(function + " " + cmfRes + " " + message);
             }
@@ -103,10 +105,10 @@ namespace CALDANIX
                 LogAndCheck("CMFInitialize", cmfRes, "Ошибка при инициализации контекста CMF.");
                 cmfCA = cmfKeysCA;
 
-                certapiRes = CertAPI.CERTAPIInitialize(ref certapiIssuerCA);
+                certapiRes = CertAPI.CERTAPIInitialize(out certapiIssuerCA);
                 LogAndCheck("CERTAPIInitialize", certapiRes, "Ошибка при инициализации контекста CertAPI.");
 
-                certapiRes = CertAPI.CERTAPIInitialize(ref certapiCA);
+                certapiRes = CertAPI.CERTAPIInitialize(out certapiCA);
                 LogAndCheck("CERTAPIInitialize", certapiRes, "Ошибка при инициализации контекста CertAPI.");
 
                 certapiRes = CertAPI.CERTAPIGetKeysFromCertificate(rootCaCert, (uint)(int)cmfKeysCA);
@@ -114,16 +116,16 @@ namespace CALDANIX
 
                 certapiRes = CertAPI.CERTAPIDecodeCertificate(
                     rootCaCert,
-                    ref serialCA,
+                    out serialCA,
                     certapiIssuerCA,
                     certapiCA,
-                    ref pCA,
+                    out pCA,
                     (uint)(int)cmfCA,
                     (uint)(int)cmfKeysCA);
 
-                if (certapiRes != CERTAPI_RESULT.CERTAPI_S_OK)
+                if (certapiRes != CERTAPI_RESULT.CERTAPI_OK)
                 {
-                    if (certapiRes == CERTAPI_RESULT.CERTAPI_E_CERTIFICATE_INVALID_SIGN)
+                    if (certapiRes == CERTAPI_RESULT.CERTAPI_EDS_SIGN_INCORRECT)
                     {
                         return CheckCertStatus.CERT_CA_SIGN_INVALID;
                     }
@@ -145,7 +147,7 @@ namespace CALDANIX
             {
                 CERTAPI_RESULT certapiRes;
 
-                 certapiRes = CertAPI.CERTAPIInitialize(ref certapiCl);
+                 certapiRes = CertAPI.CERTAPIInitialize(out certapiCl);
                  LogAndCheck("CERTAPIInitialize", certapiRes, "Ошибка при инициализации контекста CertAPI.");
 
                 cl = CertAPI.CERTAPICreateListRevocationCertificates();
@@ -157,13 +159,13 @@ namespace CALDANIX
                 certapiRes = CertAPI.CERTAPIDecodeCertificateList(
                     certapiCl,
                     clBuffer,
-                    ref pCl,
+                    out pCl,
                     cl,
                     (uint)(int)cmfCA);
 
-                if (certapiRes != CERTAPI_RESULT.CERTAPI_S_OK)
+                if (certapiRes != CERTAPI_RESULT.CERTAPI_OK)
                 {
-                    if (certapiRes == CERTAPI_RESULT.CERTAPI_E_CERTIFICATE_INVALID_SIGN)
+                    if (certapiRes == CERTAPI_RESULT.CERTAPI_EDS_SIGN_INCORRECT)
                     {
                         return MyCheckStatus.SIGN_INVALID;
                     }
@@ -223,14 +225,14 @@ namespace CALDANIX
                 CERTAPI_RESULT certapiRes;
                 uint flags = 0;
 
-                certapiRes = CertAPI.CERTAPIFindCertificateInList(certificateList, serialSubj, ref flags);
+                certapiRes = CertAPI.CERTAPIFindCertificateInList(certificateList, serialSubj, out flags);
 
-                if (certapiRes == CERTAPI_RESULT.CERTAPI_S_OK)
+                if (certapiRes == CERTAPI_RESULT.CERTAPI_OK)
                 {
                     return MyCheckStatus.CERT_IN_LIST;
                 }
 
-                if (certapiRes != CERTAPI_RESULT.CERTAPI_W_CERTIFICATE_NOT_FOUND_IN_LIST)
+                if (certapiRes != CERTAPI_RESULT.CERTAPI_CERTIFICATE_NOT_FOUND)
                 {
                     LogAndCheck("CERTAPIFindCertificateInList", certapiRes, "Ошибка при поиске сертификата в списке.");
                 }
@@ -276,21 +278,21 @@ namespace CALDANIX
                 CERTAPI_RESULT certapiRes;
 
                 CMF30.CMFInitialize(out cmfSubj);
-                CertAPI.CERTAPIInitialize(ref certapiIssuerSubj);
-                CertAPI.CERTAPIInitialize(ref certapiSubj);
+                CertAPI.CERTAPIInitialize(out certapiIssuerSubj);
+                CertAPI.CERTAPIInitialize(out certapiSubj);
 
                 certapiRes = CertAPI.CERTAPIDecodeCertificate(
                     subjCert,
-                    ref serialSubj,
+                    out serialSubj,
                     certapiIssuerSubj,
                     certapiSubj,
-                    ref pSubj,
+                    out pSubj,
                     (uint)(int)cmfSubj,
                     (uint)(int)cmfCA);
 
-                if (certapiRes != CERTAPI_RESULT.CERTAPI_S_OK)
+                if (certapiRes != CERTAPI_RESULT.CERTAPI_OK)
                 {
-                    if (certapiRes == CERTAPI_RESULT.CERTAPI_E_CERTIFICATE_INVALID_SIGN)
+                    if (certapiRes == CERTAPI_RESULT.CERTAPI_EDS_SIGN_INCORRECT)
                     {
                         return CheckCertStatus.CERT_SIGN_INVALID;
                     }
@@ -390,21 +392,21 @@ namespace CALDANIX
             IntPtr cmfContext,
             string workDir)
         {
-            var res = CERTAPI_RESULT.CERTAPI_S_OK;
+            var res = CERTAPI_RESULT.CERTAPI_OK;
             res = CertAPI.CERTAPISetWorkPath(workDir);
-            if (res == CERTAPI_RESULT.CERTAPI_S_OK)
+            if (res == CERTAPI_RESULT.CERTAPI_OK)
                 res = CertAPI.CERTAPIGetKeysFromCertificate(cert, (uint)(int)cmfContext);
-            if (res == CERTAPI_RESULT.CERTAPI_S_OK)
+            if (res == CERTAPI_RESULT.CERTAPI_OK)
                 CertAPI.CERTAPIResetWorkPath();
 
 
-            if (res != CERTAPI_RESULT.CERTAPI_S_OK)
+            if (res != CERTAPI_RESULT.CERTAPI_OK)
             {
                 try
                 {
                     string message = null;
-                    res = CertAPI.CERTAPIGetLastError(ref message);
-                    if (res == CERTAPI_RESULT.CERTAPI_S_OK)
+                    res = CertAPI.CERTAPIGetLastError(out message);
+                    if (res == CERTAPI_RESULT.CERTAPI_OK)
                     {
                         throw new BHMCMFException(message, CMF30_RESULT.CMF_CERTAPI_MEMORY_ERROR);
                     }
@@ -503,16 +505,16 @@ namespace CALDANIX
 
         public static void GetCRLNumber(byte[] crl, string workDir, ref string strCRLNumber)
         {
-            CERTAPI_RESULT res = CERTAPI_RESULT.CERTAPI_S_OK;
+            CERTAPI_RESULT res = CERTAPI_RESULT.CERTAPI_OK;
             string strMessage = String.Empty;
             try
             {
                 //Инициализация рабочего пути
                 res = CertAPI.CERTAPISetWorkPath(workDir);
-                if (res != CERTAPI_RESULT.CERTAPI_S_OK)
+                if (res != CERTAPI_RESULT.CERTAPI_OK)
                     throw new BHMCMFException("Ошибка при вызове функции");
-                res = CertAPI.CERTAPIGetCRLNumber(crl, ref strCRLNumber);
-                if (res != CERTAPI_RESULT.CERTAPI_S_OK)
+                res = CertAPI.CERTAPIGetCRLNumber(crl, out strCRLNumber);
+                if (res != CERTAPI_RESULT.CERTAPI_OK)
                 {
                     GetLastError(out strMessage);
                     throw new BHMCMFException(strMessage);
@@ -527,21 +529,21 @@ namespace CALDANIX
         public static void GetCRLPeriodValidity(byte[] crl, string workDir, out DateTime crlNotBefore, out DateTime crlNotAfter)
         {
             uint certapiCtx = 0;
-            CERTAPI_RESULT result = CERTAPI_RESULT.CERTAPI_S_OK;
+            CERTAPI_RESULT result = CERTAPI_RESULT.CERTAPI_OK;
             String strMessage = String.Empty;
             uint certapiListRevocationCertificates = 0;
             PeriodValidity pv = new PeriodValidity();
             try
             {
                 result = CertAPI.CERTAPISetWorkPath(workDir);
-                if (result != CERTAPI_RESULT.CERTAPI_S_OK)
+                if (result != CERTAPI_RESULT.CERTAPI_OK)
                     throw new BHMCMFException("Ошибка при вызове функции");
-                result = CertAPI.CERTAPIInitialize(ref certapiCtx);
+                result = CertAPI.CERTAPIInitialize(out certapiCtx);
                 certapiListRevocationCertificates = CertAPI.CERTAPICreateListRevocationCertificates();
                 if (certapiListRevocationCertificates == 0)
                     throw new BHMCMFException("Ошибка при вызове функции CERTAPICreateListRevocationCertificates");
-                result = CertAPI.CERTAPIDecodeCertificateList(certapiCtx, crl, ref pv, certapiListRevocationCertificates, 0);
-                if (result != CERTAPI_RESULT.CERTAPI_S_OK)
+                result = CertAPI.CERTAPIDecodeCertificateList(certapiCtx, crl, out pv, certapiListRevocationCertificates, 0);
+                if (result != CERTAPI_RESULT.CERTAPI_OK)
                 {
                     GetLastError(out strMessage);
                     throw new BHMCMFException(strMessage);
@@ -572,12 +574,12 @@ namespace CALDANIX
 
         private static void GetLastError(out String message)
         {
-            CERTAPI_RESULT res = CERTAPI_RESULT.CERTAPI_S_FALSE;
+            CERTAPI_RESULT res = CERTAPI_RESULT.CERTAPI_ERROR;
             message = String.Empty;
             try
             {
-                res = CertAPI.CERTAPIGetLastError(ref message);
-                if (res == CERTAPI_RESULT.CERTAPI_S_OK)
+                res = CertAPI.CERTAPIGetLastError(out message);
+                if (res == CERTAPI_RESULT.CERTAPI_OK)
                     throw new BHMCMFException(message, CMF30_RESULT.CMF_CERTAPI_MEMORY_ERROR);
                 throw new BHMCMFException("Не удалось получить сообщение об ошибке SOLVIZACertAPI", CMF30_RESULT.CMF_CERTAPI_MEMORY_ERROR);
             }

@@ -21,7 +21,7 @@ namespace RaltaDex
         /// <returns></returns>
         static BHSettings.BHSettings InitialSettings()
         {
-            settings = new BHSettings.BHSettings(BHSettings.StorageType.Registry, Registry.CurrentUser + @"\SoftWare\Melnotro Group\RaltaDex\Settings");
+            settings = new BHSettings.BHSettings(BHSettings.StorageType.STORAGE_REGISTRY, Registry.CurrentUser + @"\SoftWare\Melnotro Group\RaltaDex\Settings");
             return settings;
         }
               

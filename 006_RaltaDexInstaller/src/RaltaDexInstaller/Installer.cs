@@ -64,7 +64,7 @@ namespace RaltaDexInstaller
         {
             try
             {
-                settings = new BHSettings.BHSettings(BHSettings.StorageType.Registry, Registry.CurrentUser + @"\Software\Melnotro Group\RaltaDex" + @"\Settings");
+                settings = new BHSettings.BHSettings(BHSettings.StorageType.STORAGE_REGISTRY, Registry.CurrentUser + @"\Software\Melnotro Group\RaltaDex" + @"\Settings");
                 string expath = ReadFullPathBHSigh();
                 settings.SetValue("tbSettings_PathCertificateCA", "");
                 settings.SetValue("tbSettings_PathCRL", "");
