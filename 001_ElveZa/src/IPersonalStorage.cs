@@ -2,7 +2,7 @@ using System;
 
 namespace Melnotro.Cryptography
 {
-    public interface IPersonalStorage
+    public interface IPersonalStorage : IDisposable
     {
         void Read(IntPtr cmfContext, ref bool stopStream);
         void Write(IntPtr cmfContext, ref bool stopStream);

@@ -319,6 +319,14 @@ namespace Melnotro.Cryptography
                 throw new Exception(string.Format("Ошибка библиотеки BHMCMF ({0}).", ex.BHMCMFResult));
             }
         }
+
+        /// <summary>
+        /// Освобождение: пароль криптоконтейнера забывается.
+        /// </summary>
+        public void Dispose()
+        {
+            this.containerPassword = null;
+        }
         #endregion
     }
 }
