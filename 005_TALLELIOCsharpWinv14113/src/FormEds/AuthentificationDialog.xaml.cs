@@ -56,7 +56,7 @@ namespace RaltaDex
                 IPersonalStorage usbStorage = new USBStorage(nki, pbPasswordCrypt.Password, null);
 
                 //определяем, серийный номер нки откуда был открыт сертификат и совпадает ли он с серийным номером нки в его параметрах
-                if (!usbStorage.CheckStorage(ref state))
+                if (!usbStorage.CheckStorage(out state))
                 {
                     MessageBox.Show(state, "Внимание", MessageBoxButton.OK, MessageBoxImage.Error);
                 }

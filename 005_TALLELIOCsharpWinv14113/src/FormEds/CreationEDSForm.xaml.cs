@@ -1,8 +1,6 @@
 using Melnotro.Crypto;
 using Melnotro.Cryptography;
 using MelnoTro.Crypto;
-using BHCrypterNET;
-using BHLogging;
 using BHSettings;
 using EDSWorker;
 using System;
@@ -161,7 +159,7 @@ namespace RaltaDex
             EDSWorker.EDSWorker edsworker = new EDSWorker.EDSWorker(ds, settings, _fileEDS);
             string error = null;
 
-            if (edsworker.SaveData(ref error))
+            if (edsworker.SaveData(out error))
             {
                 result = true;
             }
@@ -337,7 +335,7 @@ namespace RaltaDex
         /// <param name="e"></param>
         private void btCancel_Click(object sender, RoutedEventArgs e)
         {
-            System.Windows.Forms.FormClosingEventArgs ev = new System.Windows.Forms.FormClosingEventArgs(System.Windows.Forms.CloseReason.FormOwnerClosing, true);
+            this.Close();
         }
 
         private void Window_Closing(object sender, CancelEventArgs e)

@@ -6,9 +6,7 @@ using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Forms.Integration;
 using Melnotro.Cryptography;
-using Melnotro.Utility;
 using BHSettings;
-using MyTools;
 
 namespace RaltaDex
 {
@@ -123,7 +121,7 @@ namespace RaltaDex
         {
             IntPtr _contextMF;
             CALDANIX.CMF30_RESULT _cmfResult = CMF30NET.CMF30.CMFInitialize(out _contextMF);
-            if (_cmfResult != CALDANIX.CMF30_RESULT.CMF30_OK)
+            if (_cmfResult != CALDANIX.CMF30_RESULT.CMF_OK)
             {
                 throw new Exception(string.Format("Ошибка инициализации контекста CMF ({0}).", _cmfResult));
             }
@@ -136,7 +134,7 @@ namespace RaltaDex
             if (cmfContext != IntPtr.Zero)
             {
                 CALDANIX.CMF30_RESULT _cmfResult = CMF30NET.CMF30.CMFUnInitialize(ref cmfContext);
-                if (_cmfResult != CALDANIX.CMF30_RESULT.CMF30_OK)
+                if (_cmfResult != CALDANIX.CMF30_RESULT.CMF_OK)
                 {
                     throw new Exception(string.Format("Ошибка удаления контекста CMF ({0}).", _cmfResult));
                 }
@@ -638,7 +636,7 @@ namespace RaltaDex
 
         private void btClose_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            FormClosingEventArgs arguments = new FormClosingEventArgs(CloseReason.FormOwnerClosing, true);
+            this.Close();
         }
 
         private void dgvCheckEDS_CellContentClick(object sender, DataGridViewCellEventArgs e)

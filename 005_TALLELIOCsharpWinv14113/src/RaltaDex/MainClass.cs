@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Windows;
 using BHSettings;
-using MyTools;
 using Microsoft.Win32;
 
 namespace RaltaDex

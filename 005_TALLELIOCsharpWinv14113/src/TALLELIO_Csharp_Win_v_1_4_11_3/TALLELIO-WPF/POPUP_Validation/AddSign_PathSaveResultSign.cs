@@ -80,7 +80,7 @@ public class AddSign_PathSaveResultSign : ValidationRule
     {
         BHSettings.BHSettings settings;
 
-        settings = new BHSettings.BHSettings(BHSettings.StorageType.RegEx, Registry.CurrentUser + @"\SoftWare\Melnotro Group\RaltaDex\Settings");
+        settings = new BHSettings.BHSettings(BHSettings.StorageType.STORAGE_REGISTRY, Registry.CurrentUser + @"\SoftWare\Melnotro Group\RaltaDex\Settings");
         return settings;
     }
 
