@@ -173,19 +173,21 @@ namespace Security.Tests
         private readonly TestData data;
         public CertificateTests(TestData data) { this.data = data; }
 
-        private CheckCertStatus Check(string cert)
+        private string CheckCOK(string cert, bool rsc)
         {
-            return BHCertWorker.CheckCertificate(data.Bytes(cert), data.Bytes("ca/ca.der"), data.Bytes("crl.der"), data.Bytes("rsc.der"), data.P("Schemas"), DateTime.UtcNow);
+            string state;
+            RaltaDex.MyCertificateWork.CheckCOK(out state, data.Bytes(cert), data.P("ca/ca.der"), data.P("crl.der"), data.P("rsc.der"), data.P("Schemas"), rsc);
+            return state;
         }
 
         [Fact]
-        public void CheckStatuses()
+        public void CheckCOKStates()
         {
-            Assert.Equal(CheckCertStatus.CERT_VALID, BHCertWorker.CheckCertificate(data.Bytes("user.der"), data.Bytes("ca/ca.der"), data.Bytes("crl.der"), data.P("Schemas"), DateTime.UtcNow));
-            Assert.Equal(CheckCertStatus.CERT_IN_CRL, Check("revoked.der"));
-            Assert.Equal(CheckCertStatus.CERT_IN_CSL, Check("user.der"));
-            Assert.Equal(CheckCertStatus.CERT_SIGN_INVALID, Check("alien.der"));
-            Assert.Equal(CheckCertStatus.CERT_DATE_INVALID, Check("expired.der"));
+            Assert.Equal("Сертификат валиден.", CheckCOK("user.der", false));
+            Assert.Equal("Сертификат отозван.", CheckCOK("revoked.der", false));
+            Assert.Equal("Подпись сертификата пользователя не валидна.", CheckCOK("alien.der", false));
+            Assert.Equal("Дата сертификата пользователя не валидна.", CheckCOK("expired.der", false));
+            Assert.Equal("Сертификат приостановлен.", CheckCOK("user.der", true));
         }
 
         [Fact]
