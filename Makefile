@@ -6,6 +6,6 @@ build:
 	$(MAKE) -C stubs/native
 
 test: build
-	cd bin/Debug && LANG=C.UTF-8 MONO_IOMAP=all xvfb-run -a mono $(XUNIT) Security.Tests.dll -xml ../../tests/results.xml -parallel none -noshadow
+	cd bin/Debug && LANG=C.UTF-8 MONO_IOMAP=all xvfb-run -a mono $(XUNIT) Security.Tests.dll -xml ../../tests/results.xml -parallel none -noshadow -appdomains denied
 
 .PHONY: build test

@@ -19,7 +19,7 @@ namespace Security.Tests
         {
             Dir = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Dir);
-            Run("bash", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "make_data.sh") + "\" \"" + Dir + "\" " + Password);
+            Run("bash", "\"" + Path.Combine(Path.GetDirectoryName(typeof(TestData).Assembly.Location), "make_data.sh") + "\" \"" + Dir + "\" " + Password);
             Carrier = Path.Combine(Dir, "nki");
             Directory.CreateDirectory(Carrier);
             Run("mount", "-t tmpfs -o size=1m /dev/nki \"" + Carrier + "\"");
