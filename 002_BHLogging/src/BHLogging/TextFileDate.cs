@@ -50,17 +50,16 @@ namespace Melnotro.Components
         {
             bool returnResult = false;
 
-            //Если файла не существует
-            if (!File.Exists(pathName))
-            {
-                //Создаем
-                FileStream fs = File.Create(pathName);
-                fs.Flush();
-                fs.Close();
-            }
-
             try
             {
+                //Если файла не существует
+                if (!File.Exists(pathName))
+                {
+                    //Создаем
+                    FileStream fs = File.Create(pathName);
+                    fs.Flush();
+                    fs.Close();
+                }
                 File.AppendAllText(pathName, "\n" + System.DateTime.Now.ToString() + " " + message);
                 error = null;
             }

@@ -132,10 +132,10 @@ namespace Melnotro.Components
                     return null;
                 }
 
-                string[] returnNote = new string[3];
+                // запись MakeRecord: MessageName, TimeName
+                string[] returnNote = new string[2];
                 returnNote[0] = ds.Tables[0].Rows[currentPointer].ItemArray[0].ToString();
                 returnNote[1] = ((string)ds.Tables[0].Rows[currentPointer].ItemArray[1]).ToString();
-                returnNote[2] = ((string)ds.Tables[0].Rows[currentPointer].ItemArray[2]).ToString();
                 currentPointer++;
 
                 return returnNote;
