@@ -38,7 +38,7 @@ enum {
     CERTAPI_EDS_SIGN_INCORRECT = 54, CERTAPI_CERTIFICATE_NOT_FOUND = 84
 };
 /* ParametersType */
-enum { PTYPE_HASH = 4, PTYPE_EDS = 7, PTYPE_PKEY_U = 28, PTYPE_PKEY_V = 29, PTYPE_PKEY_KEY = 30, PTYPE_GOST_IV = 35 };
+enum { PTYPE_HASH = 4, PTYPE_EDS = 7, PTYPE_PKEY_V = 29, PTYPE_PKEY_KEY = 30, PTYPE_GOST_IV = 35 };
 enum { EDS_CHECK = 0, EDS_MAKE = 1 };
 enum { GOST_MODE_FGAMMING = 2 };
 enum { GOST_ENCRYPT = 0 };
@@ -314,6 +314,339 @@ int CMFEdsDone(uintptr_t context)
     if (!p)
         return CMF_EDS_NOT_FOUND;
     return rsa_verify_digest(c->pub, md, p->data, p->len) ? CMF_OK : CMF_EDS_SIGN_INCORRECT;
+}
+
+int CMFHashInit(uintptr_t context)
+{
+    static const uint8_t start[32] = { 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA,
+                                       0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA, 0xAA };
+    cmf_ctx *c = cmf_get(context);
+    if (!c)
+        return CMF_NOT_INITIALIZE;
+    if (c->hash)
+        return CMF_HASH_INITIALIZE;
+    c->hash = EVP_MD_CTX_new();
+    EVP_DigestInit_ex(c->hash, EVP_sha256(), NULL);
+    EVP_DigestUpdate(c->hash, start, 32);
+    return CMF_OK;
+}
+
+int CMFHashAddBlock(uintptr_t context, const uint8_t *data, uint32_t dataSize)
+{
+    cmf_ctx *c = cmf_get(context);
+    if (!c)
+        return CMF_NOT_INITIALIZE;
+    if (!c->hash)
+        return CMF_HASH_NOT_INITIALIZE;
+    EVP_DigestUpdate(c->hash, data, dataSize);
+    return CMF_OK;
+}
+
+int CMFHashDone(uintptr_t context)
+{
+    cmf_ctx *c = cmf_get(context);
+    if (!c)
+        return CMF_NOT_INITIALIZE;
+    if (!c->hash)
+        return CMF_HASH_NOT_INITIALIZE;
+    uint8_t md[32];
+    unsigned int n = 0;
+    EVP_DigestFinal_ex(c->hash, md, &n);
+    EVP_MD_CTX_free(c->hash);
+    c->hash = NULL;
+    set_param(c, PTYPE_HASH, md, 32);
+    return CMF_OK;
+}
+
+int CMFGenRandomData(uintptr_t context, uint32_t countBlocks, uint8_t *data)
+{
+    if (!cmf_get(context))
+        return CMF_NOT_INITIALIZE;
+    return RAND_bytes(data, (int)countBlocks * 32) == 1 ? CMF_OK : CMF_ERROR;
+}
+
+/* Блок параметров - случайные 256 бит (описание не хранится) */
+int CMFGenParameter(uintptr_t context, int pType, const uint8_t *description, uint32_t descrSize)
+{
+    uint8_t value[32];
+    (void)description; (void)descrSize;
+    cmf_ctx *c = cmf_get(context);
+    if (!c)
+        return CMF_NOT_INITIALIZE;
+    if (pType <= 0 || pType >= MAX_PARAMS)
+        return CMF_PTYPE_INCORRECT;
+    RAND_bytes(value, 32);
+    set_param(c, pType, value, 32);
+    return CMF_OK;
+}
+
+/* Разовый ключ: сторона A - случайный ключ, зашифрованный RSA-OAEP открытым ключом получателя (PTYPE_PKEY_V);
+   сторона B - расшифрование PTYPE_PKEY_V закрытым ключом контейнера */
+int CMFPKeyGenerate(uintptr_t context, int aType, uint32_t keySize)
+{
+    cmf_ctx *c = cmf_get(context);
+    if (!c)
+        return CMF_NOT_INITIALIZE;
+    if (keySize != 256 || (aType != PKEY_ONE_SIDE_A && aType != PKEY_ONE_SIDE_B))
+        return CMF_PARAMETER_INCORRECT;
+    param_t *v = get_param(c, PTYPE_PKEY_V);
+    EVP_PKEY *key = aType == PKEY_ONE_SIDE_A ? c->pub : c->priv;
+    if (!key || (aType == PKEY_ONE_SIDE_B && !v))
+        return CMF_PFOK_KEYS_NOT_FOUND;
+    uint8_t secret[32], *out = NULL;
+    size_t outlen = 0;
+    EVP_PKEY_CTX *pc = EVP_PKEY_CTX_new(key, NULL);
+    int ok;
+    if (aType == PKEY_ONE_SIDE_A) {
+        RAND_bytes(secret, 32);
+        ok = pc && EVP_PKEY_encrypt_init(pc) == 1 && EVP_PKEY_CTX_set_rsa_padding(pc, RSA_PKCS1_OAEP_PADDING) == 1
+             && EVP_PKEY_encrypt(pc, NULL, &outlen, secret, 32) == 1;
+        if (ok) {
+            out = malloc(outlen);
+            ok = EVP_PKEY_encrypt(pc, out, &outlen, secret, 32) == 1;
+        }
+        if (ok) {
+            set_param(c, PTYPE_PKEY_KEY, secret, 32);
+            set_param(c, PTYPE_PKEY_V, out, (uint32_t)outlen);
+        }
+    } else {
+        ok = pc && EVP_PKEY_decrypt_init(pc) == 1 && EVP_PKEY_CTX_set_rsa_padding(pc, RSA_PKCS1_OAEP_PADDING) == 1
+             && EVP_PKEY_decrypt(pc, NULL, &outlen, v->data, v->len) == 1;
+        if (ok) {
+            out = malloc(outlen);
+            ok = EVP_PKEY_decrypt(pc, out, &outlen, v->data, v->len) == 1 && outlen == 32;
+        }
+        if (ok)
+            set_param(c, PTYPE_PKEY_KEY, out, 32);
+    }
+    free(out);
+    EVP_PKEY_CTX_free(pc);
+    return ok ? CMF_OK : CMF_PFOK_GENERAL_KEY_ERROR;
+}
+
+int CMFSetCHTable(uintptr_t context, int pType, const uint8_t *chtable, const uint8_t *description, uint32_t descrSize)
+{
+    (void)description; (void)descrSize;
+    return CMFSetPublicParameter(context, pType, chtable, 128);
+}
+
+/* ГОСТ 28147-89: 32 раунда, таблица замен 8 x 16 (младшие 4 бита байта) */
+static uint32_t gost_f(cmf_ctx *c, uint32_t x)
+{
+    uint32_t y = 0;
+    for (int i = 0; i < 8; i++)
+        y |= (uint32_t)(c->gost_sbox[i][(x >> (4 * i)) & 0x0F] & 0x0F) << (4 * i);
+    return (y << 11) | (y >> 21);
+}
+
+static void gost_encrypt_block(cmf_ctx *c, const uint8_t in[8], uint8_t out[8])
+{
+    uint32_t n1 = in[0] | in[1] << 8 | in[2] << 16 | (uint32_t)in[3] << 24;
+    uint32_t n2 = in[4] | in[5] << 8 | in[6] << 16 | (uint32_t)in[7] << 24;
+    for (int i = 0; i < 32; i++) {
+        uint32_t k = c->gost_key[i < 24 ? i % 8 : 31 - i];
+        uint32_t t = n2 ^ gost_f(c, n1 + k);
+        n2 = n1;
+        n1 = t;
+    }
+    for (int i = 0; i < 4; i++) {
+        out[i] = (uint8_t)(n2 >> (8 * i));
+        out[4 + i] = (uint8_t)(n1 >> (8 * i));
+    }
+}
+
+int CMFGOSTInit(uintptr_t context, int cMode, int direction, int pTypeCHTable, int pTypeKey)
+{
+    cmf_ctx *c = cmf_get(context);
+    if (!c)
+        return CMF_NOT_INITIALIZE;
+    if (c->gost_open)
+        return CMF_GOST_INITIALIZE;
+    if (cMode != GOST_MODE_FGAMMING)
+        return CMF_GOST_BAD_PARAMS;
+    param_t *table = get_param(c, pTypeCHTable), *key = get_param(c, pTypeKey), *iv = get_param(c, PTYPE_GOST_IV);
+    if (!table || table->len != 128)
+        return CMF_GOST_CHTABLE_NOT_FOUND;
+    if (!key || key->len != 32)
+        return CMF_GOST_KEY_NOT_FOUND;
+    if (!iv || iv->len != 8)
+        return CMF_GOST_IV_NOT_FOUND;
+    for (int i = 0; i < 128; i++)
+        c->gost_sbox[i / 16][i % 16] = table->data[i];
+    for (int i = 0; i < 8; i++)
+        c->gost_key[i] = key->data[4 * i] | key->data[4 * i + 1] << 8 | key->data[4 * i + 2] << 16 | (uint32_t)key->data[4 * i + 3] << 24;
+    memcpy(c->gost_iv, iv->data, 8);
+    c->gost_pos = 8;
+    c->gost_dir = direction;
+    c->gost_open = 1;
+    return CMF_OK;
+}
+
+/* Гаммирование с обратной связью (CFB), на месте, любой длины */
+int CMFGOSTAddBlock(uintptr_t context, uint8_t *data, uint32_t dataSize)
+{
+    cmf_ctx *c = cmf_get(context);
+    if (!c)
+        return CMF_NOT_INITIALIZE;
+    if (!c->gost_open)
+        return CMF_GOST_NOT_INITIALIZE;
+    for (uint32_t i = 0; i < dataSize; i++) {
+        if (c->gost_pos == 8) {
+            gost_encrypt_block(c, c->gost_iv, c->gost_gamma);
+            c->gost_pos = 0;
+        }
+        uint8_t in = data[i];
+        data[i] = in ^ c->gost_gamma[c->gost_pos];
+        c->gost_iv[c->gost_pos++] = c->gost_dir == GOST_ENCRYPT ? data[i] : in;
+    }
+    return CMF_OK;
+}
+
+int CMFGOSTDone(uintptr_t context)
+{
+    cmf_ctx *c = cmf_get(context);
+    if (!c)
+        return CMF_NOT_INITIALIZE;
+    if (!c->gost_open)
+        return CMF_GOST_NOT_INITIALIZE;
+    c->gost_open = 0;
+    return CMF_OK;
+}
+
+/* Посылки аутентификации. Посылка со случайными данными: [3][длина R][R][4][длина текста][текст]
+   (формат, который читает BHMCMF.DecodeRandToken). Посылка 2: поля [тег][длина][данные]:
+   1 - Ra, 2 - Rb, 3 - Id, 4 - неподписываемый текст, 5 - подписываемый текст, 6 - подпись Ra|Rb|Id|текст 5 */
+static uint8_t *put_field(uint8_t *p, uint32_t tag, const uint8_t *data, uint32_t len)
+{
+    for (int i = 0; i < 4; i++) {
+        p[i] = (uint8_t)(tag >> (8 * i));
+        p[4 + i] = (uint8_t)(len >> (8 * i));
+    }
+    memcpy(p + 8, data, len);
+    return p + 8 + len;
+}
+
+static int find_field(const uint8_t *token, uint32_t size, uint32_t tag, const uint8_t **data, uint32_t *len)
+{
+    uint32_t pos = 0;
+    while (token && pos + 8 <= size) {
+        uint32_t t = token[pos] | token[pos + 1] << 8 | token[pos + 2] << 16 | (uint32_t)token[pos + 3] << 24;
+        uint32_t l = token[pos + 4] | token[pos + 5] << 8 | token[pos + 6] << 16 | (uint32_t)token[pos + 7] << 24;
+        if (l > size - pos - 8)
+            return 0;
+        if (t == tag) {
+            *data = token + pos + 8;
+            *len = l;
+            return 1;
+        }
+        pos += 8 + l;
+    }
+    return 0;
+}
+
+static uint8_t *new_token(cmf_ctx *c, size_t size)
+{
+    free(c->token);
+    c->token = malloc(size);
+    return c->token;
+}
+
+int CMFAuthTokenRandCreate(uintptr_t context, const uint8_t *Ra, uint32_t RaSize, const uint8_t *Text, uint32_t TextSize,
+                           uint8_t **token, uint32_t *tokenSize)
+{
+    cmf_ctx *c = cmf_get(context);
+    if (!c)
+        return CMF_NOT_INITIALIZE;
+    *tokenSize = 16 + RaSize + TextSize;
+    *token = new_token(c, *tokenSize);
+    put_field(put_field(*token, 3, Ra, RaSize), 4, Text, TextSize);
+    return CMF_OK;
+}
+
+static void token2_digest(const uint8_t *token, uint32_t size, uint8_t md[32])
+{
+    EVP_MD_CTX *m = EVP_MD_CTX_new();
+    unsigned int n = 0;
+    EVP_DigestInit_ex(m, EVP_sha256(), NULL);
+    for (uint32_t tag = 1; tag <= 5; tag += (tag == 3 ? 2 : 1)) {
+        const uint8_t *d = NULL;
+        uint32_t l = 0;
+        if (find_field(token, size, tag, &d, &l))
+            EVP_DigestUpdate(m, d, l);
+    }
+    EVP_DigestFinal_ex(m, md, &n);
+    EVP_MD_CTX_free(m);
+}
+
+int CMFAuthToken2Create(uintptr_t context, const uint8_t *Ra, uint32_t RaSize, const uint8_t *Rb, uint32_t RbSize,
+                        const uint8_t *id, uint32_t idSize, const uint8_t *text2, uint32_t text2Size,
+                        const uint8_t *text3, uint32_t text3Size, uint8_t **token, uint32_t *tokenSize)
+{
+    cmf_ctx *c = cmf_get(context);
+    if (!c)
+        return CMF_NOT_INITIALIZE;
+    if (!c->priv)
+        return CMF_EDS_KEY_NOT_FOUND;
+    uint32_t body = 40 + RaSize + RbSize + idSize + text2Size + text3Size;
+    uint8_t *t = malloc(body), md[32], *sig = NULL;
+    uint8_t *p = put_field(put_field(put_field(t, 1, Ra, RaSize), 2, Rb, RbSize), 3, id, idSize);
+    put_field(put_field(p, 4, text2, text2Size), 5, text3, text3Size);
+    token2_digest(t, body, md);
+    size_t siglen = 0;
+    if (!rsa_sign_digest(c->priv, md, &sig, &siglen)) {
+        free(t);
+        free(sig);
+        return CMF_EDS_MAKE_SIGN_ERROR;
+    }
+    *tokenSize = body + 8 + (uint32_t)siglen;
+    *token = new_token(c, *tokenSize);
+    memcpy(*token, t, body);
+    put_field(*token + body, 6, sig, (uint32_t)siglen);
+    free(t);
+    free(sig);
+    return CMF_OK;
+}
+
+int CMFAuthToken2Check(uintptr_t context, const uint8_t *Rb, uint32_t RbSize, const uint8_t *id, uint32_t idSize,
+                       const uint8_t *token, uint32_t tokenSize)
+{
+    cmf_ctx *c = cmf_get(context);
+    if (!c)
+        return CMF_NOT_INITIALIZE;
+    const uint8_t *rb, *tid, *sig;
+    uint32_t rbLen, idLen, sigLen;
+    if (!find_field(token, tokenSize, 2, &rb, &rbLen) || !find_field(token, tokenSize, 3, &tid, &idLen)
+        || !find_field(token, tokenSize, 6, &sig, &sigLen))
+        return CMF_TOKEN_FORMAT_INCORRECT;
+    if (!c->pub)
+        return CMF_EDS_KEY_NOT_FOUND;
+    if (rbLen != RbSize || memcmp(rb, Rb, RbSize) != 0 || idLen != idSize || memcmp(tid, id, idSize) != 0)
+        return CMF_EDS_SIGN_INCORRECT;
+    uint8_t md[32];
+    token2_digest(token, tokenSize, md);
+    return rsa_verify_digest(c->pub, md, sig, sigLen) ? CMF_OK : CMF_EDS_SIGN_INCORRECT;
+}
+
+static int token_field_out(const uint8_t *token, uint32_t tokenSize, uint32_t tag, uint8_t *out, uint32_t *outSize)
+{
+    const uint8_t *d;
+    uint32_t l;
+    if (!find_field(token, tokenSize, tag, &d, &l))
+        return CMF_TOKEN_FORMAT_INCORRECT;
+    if (out)
+        memcpy(out, d, l);
+    *outSize = l;
+    return CMF_OK;
+}
+
+int CMFAuthTokenGetText(const uint8_t *token, uint32_t tokenSize, uint32_t signedText, uint8_t *text, uint32_t *textSize)
+{
+    return token_field_out(token, tokenSize, signedText ? 5 : 4, text, textSize);
+}
+
+int CMFAuthTokenGetRandomOpponent(const uint8_t *token, uint32_t tokenSize, uint8_t *r, uint32_t *rSize)
+{
+    return token_field_out(token, tokenSize, 1, r, rSize);
 }
 
 /* ======================= BHMCERTAPI / CERTAPI: CERTAPI* ======================= */

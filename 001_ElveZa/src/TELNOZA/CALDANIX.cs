@@ -1428,6 +1428,8 @@ namespace CALDANIX
 			// Пошла работа
 			lock (synchro)
 			{
+			  // Чтение сертификата
+			  BHCertWorker.GetCertificateKeys(cert, crypto.GetContext(), schemasDir);
 			  // Проверка посылки
 			  bool ret = crypto.CMFAuthToken2Check(rand, id, token);
 			  return ret;
