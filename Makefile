@@ -1,5 +1,5 @@
 # Сборка всего решения и заглушки stubs/native, запуск тестов под Mono (см. README.md)
-XUNIT = $(HOME)/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
+XUNIT = $(shell dotnet nuget locals global-packages -l | sed "s/^global-packages: //")xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
 
 build:
 	dotnet build Security.sln

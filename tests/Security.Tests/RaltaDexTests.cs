@@ -120,7 +120,7 @@ namespace Security.Tests
         public void SignSaveReadAndCheck()
         {
             string file = Path.Combine(work, "files.sign");
-            DataSet read = SaveAndRead(Sign(null, new[] { "a.txt", "sub\\b.txt" }), file);
+            DataSet read = SaveAndRead(Sign(null, new[] { "a.txt", "sub\\b.txt" }), file).Copy();
             DataRow user = read.Tables["Users"].Rows[0];
             Assert.Equal("Иванов Иван", user["UserName"]);
             Assert.Equal(2, read.Tables["ListFiles"].Rows.Count);
