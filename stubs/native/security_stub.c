@@ -89,6 +89,12 @@ static param_t *get_param(cmf_ctx *c, int type)
     return (type > 0 && type < MAX_PARAMS && c->params[type].data) ? &c->params[type] : NULL;
 }
 
+/* Целое без знака из 4 байт, младший байт первым */
+static uint32_t le32(const uint8_t *p)
+{
+    return p[0] | p[1] << 8 | p[2] << 16 | (uint32_t)p[3] << 24;
+}
+
 /* Пути приходят в виде Windows: обратная косая черта заменяется на прямую */
 static char *norm_path(const char *p, size_t n)
 {
@@ -441,8 +447,8 @@ static uint32_t gost_f(cmf_ctx *c, uint32_t x)
 
 static void gost_encrypt_block(cmf_ctx *c, const uint8_t in[8], uint8_t out[8])
 {
-    uint32_t n1 = in[0] | in[1] << 8 | in[2] << 16 | (uint32_t)in[3] << 24;
-    uint32_t n2 = in[4] | in[5] << 8 | in[6] << 16 | (uint32_t)in[7] << 24;
+    uint32_t n1 = le32(in);
+    uint32_t n2 = le32(in + 4);
     for (int i = 0; i < 32; i++) {
         uint32_t k = c->gost_key[i < 24 ? i % 8 : 31 - i];
         uint32_t t = n2 ^ gost_f(c, n1 + k);
@@ -474,7 +480,7 @@ int CMFGOSTInit(uintptr_t context, int cMode, int direction, int pTypeCHTable, i
     for (int i = 0; i < 128; i++)
         c->gost_sbox[i / 16][i % 16] = table->data[i];
     for (int i = 0; i < 8; i++)
-        c->gost_key[i] = key->data[4 * i] | key->data[4 * i + 1] << 8 | key->data[4 * i + 2] << 16 | (uint32_t)key->data[4 * i + 3] << 24;
+        c->gost_key[i] = le32(key->data + 4 * i);
     memcpy(c->gost_iv, iv->data, 8);
     c->gost_pos = 8;
     c->gost_dir = direction;
@@ -530,8 +536,8 @@ static int find_field(const uint8_t *token, uint32_t size, uint32_t tag, const u
 {
     uint32_t pos = 0;
     while (token && pos + 8 <= size) {
-        uint32_t t = token[pos] | token[pos + 1] << 8 | token[pos + 2] << 16 | (uint32_t)token[pos + 3] << 24;
-        uint32_t l = token[pos + 4] | token[pos + 5] << 8 | token[pos + 6] << 16 | (uint32_t)token[pos + 7] << 24;
+        uint32_t t = le32(token + pos);
+        uint32_t l = le32(token + pos + 4);
         if (l > size - pos - 8)
             return 0;
         if (t == tag) {
