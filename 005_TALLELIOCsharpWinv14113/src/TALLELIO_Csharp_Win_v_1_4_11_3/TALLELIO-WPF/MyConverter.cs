@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using Melnotro.Cryptography;
 
 namespace RaltaDex
 {
@@ -17,7 +18,7 @@ namespace RaltaDex
         /// </summary>
         public static string BytesToString(byte[] data)
         {
-            return BitConverter.ToString(data).Replace("-", "");
+            return SOLVIZAHash.ConvertHash(data);
         }
 
         /// <summary>
@@ -25,12 +26,7 @@ namespace RaltaDex
         /// </summary>
         public static byte[] StringToBytes(string hex)
         {
-            byte[] data = new byte[hex.Length / 2];
-            for (int i = 0; i < data.Length; i++)
-            {
-                data[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
-            }
-            return data;
+            return SOLVIZAHash.ConvertHash(hex);
         }
 
         /// <summary>
