@@ -83,6 +83,26 @@ namespace Security.Tests
             Assert.EndsWith(HashMark + Hash("today" + "BBBB"), line);
         }
 
+        private static void ReadsBack(string path, IBHLogging log, Func<uint> initialize, Func<string[]> next)
+        {
+            Assert.False(log.MakeRecord("первая"));
+            Assert.False(log.MakeRecord("вторая"));
+            string[] lines = File.ReadAllLines(path);
+            Assert.Equal(2, lines.Length);
+            Assert.Equal((uint)lines.Length, initialize());
+            foreach (string line in lines)
+                Assert.Equal(line, next()[0]);
+        }
+
+        [Fact]
+        public void TextRecordsReadBack()
+        {
+            var text = new TextFileLogging(dir + "plain.log", "t");
+            ReadsBack(dir + "plain.log", new TextFileLogging(dir + "plain.log", "t"), text.InitializeStoreReader, text.ReadNextRecord);
+            var hash = new TextFileLoggingHash(dir + "hash.log", "h", "");
+            ReadsBack(dir + "hash.log", new TextFileLoggingHash(dir + "hash.log", "h", ""), hash.InitializeStoreReader, hash.ReadNextRecord);
+        }
+
         [Fact]
         public void XmlRecordsReadBack()
         {

@@ -23,6 +23,7 @@ namespace Melnotro.Components
                     throw new Exception("Ошибка, необходимо указать путь к файлу");
                 }
                 path = filePath;
+                storageName = filePath;
                 this.name = name;
             }
             catch (Exception ex)

@@ -25,6 +25,7 @@ namespace Melnotro.Components
                     throw new Exception("Ошибка, необходимо указать путь к файлу");
                 }
                 path = filePath;
+                storageName = filePath;
                 this.name = name;
 
                 if (!File.Exists(filePath))
