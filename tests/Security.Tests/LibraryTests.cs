@@ -66,6 +66,7 @@ namespace Security.Tests
             var log = new TextFileLogging("/nonexistent-dir/x.log", "x");
             var logger = new BHLogging();
             logger.LogSources.Add(log);
+            logger.LogSources.Add(new TextFileLogging(System.IO.Path.GetTempFileName(), "y"));
             Assert.True(logger.MakeRecord("запись"));
             Assert.NotNull(log.LastError);
         }

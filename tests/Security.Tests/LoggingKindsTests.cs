@@ -20,7 +20,7 @@ namespace Security.Tests
         {
             using (var hash = new SOLVIZAHash(null))
             {
-                hash.Add(Encoding.ASCII.GetBytes(text));
+                hash.Add(Encoding.UTF8.GetBytes(text));
                 hash.Done();
                 return hash.HashString;
             }
@@ -38,6 +38,8 @@ namespace Security.Tests
                 var missing = new TextFileDate("/nonexistent-dir/", "Work", "d");
                 Assert.True(missing.MakeRecord("запись"));
                 Assert.NotNull(missing.LastError);
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+                Assert.False(new TextFileDate(dir, "Work", "d").MakeRecord("запись"));
             }
             finally
             {
@@ -64,23 +66,26 @@ namespace Security.Tests
         {
             string path = dir + "hash.log";
             var log = new TextFileLoggingHash(path, "h", "");
-            foreach (string message in new[] { "first", "second", "third" })
+            foreach (string message in new[] { "first", "вторая", "third" })
                 Assert.False(log.MakeRecord(message));
             string[] lines = File.ReadAllLines(path);
             Assert.Equal(3, lines.Length);
             Assert.True(ChainHolds(lines));
-            lines[1] = lines[1].Replace("second", "changed");
+            lines[1] = lines[1].Replace("вторая", "другая");
             Assert.False(ChainHolds(lines));
         }
 
         [Fact]
         public void TextFileDateHashChainsToNewestEarlierFile()
         {
-            File.WriteAllText(dir + "Audit_2020-01-01.log", "old" + HashMark + "AAAA\n");
-            File.WriteAllText(dir + "Audit_2020-01-02.log", "newer" + HashMark + "BBBB\n");
-            Assert.False(new TextFileDateHash(dir, "Audit", "dh").MakeRecord("today"));
-            string line = File.ReadAllLines(dir + "Audit_" + DateTime.Today.ToString("yyyy-MM-dd") + ".log").Single();
-            Assert.EndsWith(HashMark + Hash("today" + "BBBB"), line);
+            File.WriteAllText(dir + "Journal_2020-01-01.log", "old" + HashMark + "AAAA\n");
+            File.WriteAllText(dir + "Journal_2020-01-02.log", "newer" + HashMark + "BBBB\n");
+            Assert.False(new TextFileDateHash(dir, "Journal", "dh").MakeRecord("сегодня"));
+            string line = File.ReadAllLines(dir + "Journal_" + DateTime.Today.ToString("yyyy-MM-dd") + ".log").Single();
+            Assert.EndsWith(HashMark + Hash("сегодня" + "BBBB"), line);
+            var missing = new TextFileDateHash("/nonexistent-dir/", "Journal", "dh");
+            Assert.True(missing.MakeRecord("запись"));
+            Assert.NotNull(missing.LastError);
         }
 
         private static void ReadsBack(string path, IBHLogging log, Func<uint> initialize, Func<string[]> next)
@@ -108,6 +113,7 @@ namespace Security.Tests
         {
             string path = dir + "log.xml";
             var log = new XMLFileLogging(path, "x");
+            Assert.Null(log.ReadNextRecord());
             Assert.False(log.MakeRecord("первая"));
             Assert.False(log.MakeRecord("вторая"));
             var reader = new XMLFileLogging(path, "x");

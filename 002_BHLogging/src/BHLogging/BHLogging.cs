@@ -26,7 +26,7 @@ namespace Melnotro.Components
         #region Methods
         public bool MakeRecord(string message)
         {
-            bool returnResult = true;
+            bool returnResult = logs.Count == 0;
             MakeRecordD[] del = new MakeRecordD[logs.Count];
             IAsyncResult[] a = new IAsyncResult[logs.Count];
             System.Threading.WaitHandle[] activeDel = new System.Threading.WaitHandle[logs.Count];
@@ -42,7 +42,7 @@ namespace Melnotro.Components
 
             for (int i = 0; i < logs.Count; i++)
             {
-                returnResult = del[i].EndInvoke(a[i]);
+                returnResult |= del[i].EndInvoke(a[i]);
             }
 
             return returnResult;

@@ -50,13 +50,15 @@ namespace Melnotro.Components
                 par3.ParameterName = "@TimeName";
                 par3.Value = DateTime.Now.ToString();
 
-                DbCommand cmd = fabr.CreateCommand();
-                cmd.Parameters.Add(par1);
-                cmd.Parameters.Add(par2);
-                cmd.Parameters.Add(par3);
-                cmd.CommandText = str;
-                cmd.Connection = cn;
-                cmd.ExecuteNonQuery();
+                using (DbCommand cmd = fabr.CreateCommand())
+                {
+                    cmd.Parameters.Add(par1);
+                    cmd.Parameters.Add(par2);
+                    cmd.Parameters.Add(par3);
+                    cmd.CommandText = str;
+                    cmd.Connection = cn;
+                    cmd.ExecuteNonQuery();
+                }
                 cn.Close();
 
 

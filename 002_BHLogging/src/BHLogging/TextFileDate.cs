@@ -21,22 +21,22 @@ namespace Melnotro.Components
                 {
                     throw new Exception("Ошибка, не указана директория");
                 }
+
+                if (string.IsNullOrEmpty(prefix))
+                {
+                    pNameFile = directoryPath + System.DateTime.Today.ToShortDateString().Replace('/', '.');
+                }
+                else
+                {
+                    pNameFile = directoryPath + prefix + "_" + System.DateTime.Today.ToShortDateString().Replace('/', '.') + ".log";
+                }
+
+                pathName = pNameFile;
             }
             catch (Exception ex)
             {
                 error = ex;
             }
-
-            if (string.IsNullOrEmpty(prefix))
-            {
-                pNameFile = directoryPath + System.DateTime.Today.ToShortDateString();
-            }
-            else
-            {
-                pNameFile = directoryPath + prefix + "_" + System.DateTime.Today.ToShortDateString() + ".log";
-            }
-
-            pathName = pNameFile;
         }
 
         #region Properties

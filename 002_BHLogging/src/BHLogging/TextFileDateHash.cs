@@ -12,6 +12,7 @@ namespace Melnotro.Components
         private Exception error;
         private string directoryPath;
         private string name;
+        private string prefix;
         private string constPeremHash = " ||HASH: ";
 
         #region Construct
@@ -22,6 +23,7 @@ namespace Melnotro.Components
 
             this.directoryPath = directoryPath;
             this.name = name;
+            this.prefix = prefix;
 
             try
             {
@@ -77,36 +79,35 @@ namespace Melnotro.Components
             System.DateTime dateT = System.DateTime.Now;
             string strtime = dateT.ToString();
 
-            if (!File.Exists(pathName))
-            {
-                //Если файла не существует
-                //Ищем файлы и проверяем, есть ли в нем последнее значение
-                fileList = GetFiles(directoryPath);
-                FileStream fs = File.Create(pathName);
-                fs.Flush();
-                fs.Close();
-                string[] filesSortNamesWithDate = GetSortFileWithDate(fileList);
-
-                if (filesSortNamesWithDate.Length != 0)
-                {
-                    lastFile = LastFileWithListFileSotrOnDate(filesSortNamesWithDate);
-
-                    lastHashNote = ReadLastHashString(lastFile);
-                    //Формирование нового сообщения
-                    string newMessage = message + lastHashNote;
-
-                    newHash = WorkHash(newMessage);
-
-                    File.AppendAllText(pathName, strtime + " " + message + " " + constPeremHash + newHash + "\n");
-                    return returnResult;
-                }
-            }
-            lastHashNote = ReadLastHashString(pathName);
-            newHash = WorkHash(message + lastHashNote);
-            File.AppendAllText(pathName, strtime + " " + message + constPeremHash + newHash + "\n");
-
             try
             {
+                if (!File.Exists(pathName))
+                {
+                    //Если файла не существует
+                    //Ищем файлы и проверяем, есть ли в нем последнее значение
+                    fileList = GetFiles(directoryPath);
+                    FileStream fs = File.Create(pathName);
+                    fs.Flush();
+                    fs.Close();
+                    string[] filesSortNamesWithDate = GetSortFileWithDate(fileList);
+
+                    if (filesSortNamesWithDate.Length != 0)
+                    {
+                        lastFile = LastFileWithListFileSotrOnDate(filesSortNamesWithDate);
+
+                        lastHashNote = ReadLastHashString(lastFile);
+                        //Формирование нового сообщения
+                        string newMessage = message + lastHashNote;
+
+                        newHash = WorkHash(newMessage);
+
+                        File.AppendAllText(pathName, strtime + " " + message + " " + constPeremHash + newHash + "\n");
+                        return returnResult;
+                    }
+                }
+                lastHashNote = ReadLastHashString(pathName);
+                newHash = WorkHash(message + lastHashNote);
+                File.AppendAllText(pathName, strtime + " " + message + constPeremHash + newHash + "\n");
                 error = null;
             }
             catch (Exception ex)
@@ -120,7 +121,7 @@ namespace Melnotro.Components
 
         public static byte[] StrToByteArray(string str)
         {
-            System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
+            System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
             return encoding.GetBytes(str);
         }
 
@@ -162,7 +163,7 @@ namespace Melnotro.Components
             {
                 if (fileName.Length >= examplePrefixNameOfFile.Length + directoryPath.Length)
                 {
-                    string pr = fileName.Substring(directoryPath.Length + examplePrefixNameOfFile.Length - 4, 10);
+                    string pr = fileName.Substring(directoryPath.Length + (string.IsNullOrEmpty(prefix) ? 0 : prefix.Length + 1), 10);
                     System.DateTime dTime;
                     if (DateTime.TryParse(pr, out dTime))
                     {

@@ -82,7 +82,11 @@ namespace Melnotro.Components
             {
                 storeReaderBuf = File.ReadAllLines(storageName);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                storeReaderBuf = null;
+                error = ex;
+            }
             if (storeReaderBuf != null) return (uint)storeReaderBuf.Length;
             return 0;
         }

@@ -126,14 +126,18 @@ namespace Melnotro.Components
             {
                 storeReaderBuf = File.ReadAllLines(storageName);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                storeReaderBuf = null;
+                error = ex;
+            }
             if (storeReaderBuf != null) return (uint)storeReaderBuf.Length;
             return 0;
         }
 
         public static byte[] StrToByteArray(string str)
         {
-            System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
+            System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
             return encoding.GetBytes(str);
         }
 

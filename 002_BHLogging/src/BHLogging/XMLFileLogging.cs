@@ -127,7 +127,7 @@ namespace Melnotro.Components
         {
             try
             {
-                if (currentPointer == ds.Tables[0].Rows.Count)
+                if (ds.Tables.Count == 0 || currentPointer == ds.Tables[0].Rows.Count)
                 {
                     return null;
                 }
@@ -142,7 +142,7 @@ namespace Melnotro.Components
             }
             catch (Exception ex)
             {
-                throw new Exception("Не выполнена инициализация подсистемы считывания журнала");
+                throw new Exception("Не выполнена инициализация подсистемы считывания журнала", ex);
             }
         }
 
