@@ -448,13 +448,13 @@ namespace CMF30NET
             {
                 if (!m_disposed)
                 {
+                    m_disposed = true;
                     if (needDestroyContext)
                     {
                         CALDANIX.CMF30_RESULT error = CMFUnInitialize(ref context);
                         if (error != CALDANIX.CMF30_RESULT.CMF_OK)
                             throw new CALDANIX.BHMCMFException(error);
                     }
-                    m_disposed = true;
                 }
                 GC.SuppressFinalize(this);
             }
@@ -465,7 +465,13 @@ namespace CMF30NET
 
         ~CMF30()
         {
-            Dispose();
+            try
+            {
+                Dispose();
+            }
+            catch (CALDANIX.BHMCMFException)
+            {
+            }
         }
 
         public void Close()

@@ -89,6 +89,7 @@ namespace Security.Tests
             {
                 storage.Read(ctx, ref stop);
                 storage.Write(ctx, ref stop);
+                storage.Write(ctx, ref stop);
             }
             CMF30NET.CMF30.CMFUnInitialize(ref ctx);
             Assert.True(new USBStorage(data.Carrier, TestData.Password, null).CheckContainerPassword());

@@ -412,9 +412,13 @@ namespace CALDANIX
                     }
                     throw new BHMCMFException("Не удалось получить сообщение об ошибке SOLVIZACertAPI", CMF30_RESULT.CMF_CERTAPI_MEMORY_ERROR);
                 }
-                catch (Exception e)
+                catch (Exception e) when (!(e is BHMCMFException))
                 {
                     throw new BHMCMFException("Не удалось получить сообщение об ошибке SOLVIZACertAPI", CMF30_RESULT.CMF_CERTAPI_MEMORY_ERROR, e);
+                }
+                finally
+                {
+                    CertAPI.CERTAPIResetWorkPath();
                 }
             }
         }
@@ -583,7 +587,7 @@ namespace CALDANIX
                     throw new BHMCMFException(message, CMF30_RESULT.CMF_CERTAPI_MEMORY_ERROR);
                 throw new BHMCMFException("Не удалось получить сообщение об ошибке SOLVIZACertAPI", CMF30_RESULT.CMF_CERTAPI_MEMORY_ERROR);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is BHMCMFException))
             {
                 throw new BHMCMFException("Не удалось получить сообщение об ошибке SOLVIZACertAPI", CMF30_RESULT.CMF_CERTAPI_MEMORY_ERROR, ex);
             }

@@ -197,6 +197,13 @@ namespace Melnotro.Cryptography
                 {
                     throw new Exception(string.Format("Ошибка экспорта криптоконтейнера ({0}).", result.ToString()));
                 }
+                // хэш записанного контейнера для следующей проверки целостности
+                using (SOLVIZAHash hash = new SOLVIZAHash(this.ev))
+                {
+                    hash.Add(ContainerPath, ref stopStream);
+                    hash.Done();
+                    containerHash = hash.ToString();
+                }
             }
             catch (CALDANIX.BHMCMFException ex)
             {

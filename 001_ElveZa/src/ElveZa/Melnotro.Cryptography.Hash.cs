@@ -148,7 +148,7 @@ namespace Melnotro.Cryptography
             this.hash = new byte[32];
             HASHDone(256, /*п.з. на длину хэшируемой битовой строки*/
                           this.hash,                /*п.з. на массив результата*/
-                          1);
+                          32);
 
             Array.Reverse(hash);
         }
@@ -309,7 +309,7 @@ namespace Melnotro.Cryptography
             {
                 HASHDone(256,       /*п.з. на длину хэшируемой битовой строки*/
                      new byte[32],  /*п.з. на массив результата*/
-                     1);
+                     32);
             }
         }
 

@@ -47,7 +47,7 @@ namespace Melnotro.Cryptography
             if (_byteEvent > 0)
             {
                 _byteBuffer += bytes;
-                if (_byteBuffer > _byteEvent)
+                if (_byteBuffer >= _byteEvent)
                 {
                     if (BlockFinished != null)
                     {

@@ -76,11 +76,11 @@ namespace MelnoTro.Crypto
                 throw new Exception(string.Format("Ошибка инициализации контекста CMF ({0}).", result));
             }
 
-            // загрузка данных контейнера
-            storage.Read(cmfContext, ref stopStream);
-
             try
             {
+                // загрузка данных контейнера
+                storage.Read(cmfContext, ref stopStream);
+
                 // установка ключей проверки ЭЦП для обезличивания образа
                 BHCertWorker.GetCertificateKeys(storage.GetCertificate(), cmfContext, storage.SchemasPath);
 
@@ -481,8 +481,9 @@ namespace MelnoTro.Crypto
             }
             catch (Exception e)
             {
-                // освобождение библиотеки
-                CMF30.CMFUnInitialize(ref cmfContext);
+                // освобождение библиотеки (внешний контекст освобождает его владелец)
+                if (!manualCreateContextAndReadCryptContainer)
+                    CMF30.CMFUnInitialize(ref cmfContext);
 
                 // проброс ошибки дальше
                 throw e;
@@ -572,15 +573,19 @@ namespace MelnoTro.Crypto
             // освобождение библиотеки
             if (cmfContext != IntPtr.Zero && !manualCreateContextAndReadCryptContainer)
             {
-                // сохранение данных в файл ключа
-                if (storage != null)
+                try
                 {
-                    storage.Write(cmfContext, ref metkasStateChanged);
+                    // сохранение данных в файл ключа
+                    if (storage != null)
+                    {
+                        storage.Write(cmfContext, ref metkasStateChanged);
+                    }
                 }
-
-
-                // деактивация крипто-библиотеки 
-                UnInitCMF();
+                finally
+                {
+                    // деактивация крипто-библиотеки 
+                    UnInitCMF();
+                }
             }
         }
 
