@@ -198,9 +198,10 @@ namespace BHCertAPINET
             sts = GetUserParameter(certContext, byteOid, null, out sizeParam, out paramCode);
             if (sts == CERTAPI_RESULT.CERTAPI_OK)
             {
-                byte* byteParam = stackalloc byte[(int)sizeParam + 1];                
+                byte* byteParam = stackalloc byte[(int)sizeParam + 2];                
 
                 byteParam[sizeParam] = 0;
+                byteParam[sizeParam + 1] = 0;
                 sts = GetUserParameter(certContext, byteOid, byteParam, out sizeParam, out paramCode);
 
                 if (paramCode == CERTAPI_CODE.CERTAPI_ASCII)

@@ -95,8 +95,9 @@ namespace CertAPINET
 				result = GetUserParameter(certContext, oidBuffer, null, out paramSize, out paramCode);
 				if (result == CERTAPI_RESULT.CERTAPI_OK)
 				{
-					byte* paramBuffer = stackalloc byte[(int)paramSize + 1];
+					byte* paramBuffer = stackalloc byte[(int)paramSize + 2];
 					paramBuffer[(int)paramSize] = 0;
+					paramBuffer[(int)paramSize + 1] = 0;
 					result = GetUserParameter(certContext, oidBuffer, paramBuffer, out paramSize, out paramCode);
 					if (paramCode == CERTAPI_CODE.CERTAPI_ASCII)
 					{
