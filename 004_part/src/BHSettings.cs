@@ -85,7 +85,7 @@ namespace BHSettings
         {
             try
             {
-                using (logger = new BHLogging())
+                logger = new BHLogging();
                 {
                     string fullPath = Convert.ToString(GetValue("tbSettings_PathLogsError", ""));
 
@@ -133,7 +133,7 @@ namespace BHSettings
         {
             try
             {
-                using (logger = new BHLogging())
+                logger = new BHLogging();
                 {
                     string path = Convert.ToString(GetValue("tbSettings_PathLogsWork", ""));
 
