@@ -20,6 +20,7 @@ namespace Security.Tests
             Assert.Equal("ООО \"Ромашка\"", map["O"]);
             Assert.Equal("Минск, центр", map["L"]);
             Assert.Equal("BY", map["C"]);
+            Assert.Equal("Иванов", ParserCertificate.ParserCertificate.ParseCertificateSubject("CN=Иванов, OU=Отдел, OU=Сектор, C=BY")["CN"]);
         }
 
         [Fact]

@@ -72,7 +72,7 @@ namespace ParserCertificate
 
                 valEnd = valBuilder.ToString();
 
-                map.Add(str, MyPersonalDataStringTrim(valEnd));
+                map[str] = MyPersonalDataStringTrim(valEnd);
 
                 if (valTailIndex < 0)
                 {
@@ -118,11 +118,12 @@ namespace ParserCertificate
 
         public static String GetNameCertificate(X509Certificate2 cert)
         {
-            X509Certificate2 x509 = new X509Certificate2(cert);
+            using (X509Certificate2 x509 = new X509Certificate2(cert))
+            {
+                String name = BuildCertificateInfo(x509);
 
-            String name = BuildCertificateInfo(x509);
-            
-            return name;
+                return name;
+            }
         }
 
         public static String GetSerialNumberCertificate(X509Certificate2 cert)
