@@ -10,12 +10,13 @@ namespace RaltaDexInstaller
         private const string FILE_EXTENSION = ".sign";
 
         [DllImport("shell32.dll", EntryPoint = "SHChangeNotify", SetLastError = true)]
-        public static extern void SHChangeNotify(long wEventId, uint uFlags, IntPtr dwItem1, IntPtr dwItem2);
+        public static extern void SHChangeNotify(int wEventId, uint uFlags, IntPtr dwItem1, IntPtr dwItem2);
 
         public static void Associate(string description, string icon)
         {
             RegistryKey allK = Registry.LocalMachine.OpenSubKey(@"Software\Melnotro Group\RaltaDex", true);
             string expath = Convert.ToString(allK.GetValue("FullPathRaltaDex"));
+            allK.Close();
 
             Registry.ClassesRoot.CreateSubKey(FILE_EXTENSION)
                 .SetValue("", "RaltaDex.sign");

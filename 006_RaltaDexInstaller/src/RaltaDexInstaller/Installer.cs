@@ -12,7 +12,7 @@ namespace RaltaDexInstaller
     [RunInstaller(true)]
     public class Installer1 : System.Configuration.Install.Installer
     {
-        private const long SHCNE_ASSOCCHANGED = 0x8000000;
+        private const int SHCNE_ASSOCCHANGED = 0x8000000;
         private const uint SHCNF_IDLIST = 0x0;
         private IContainer components;
         private BHSettings.BHSettings settings;
@@ -41,6 +41,7 @@ namespace RaltaDexInstaller
             RegistryKey allK;
             allK = Registry.LocalMachine.OpenSubKey(@"Software\Melnotro Group\RaltaDex", true);
             String expath = Convert.ToString(allK.GetValue("FullPathRaltaDex"));
+            allK.Close();
             return expath;
         }
 
