@@ -143,9 +143,10 @@ namespace EDSWorker
         {
             error = null;
             bool OK = true;
+            FileStream fileXml = null;
             try
             {
-                FileStream fileXml = new FileStream(fileEDS, FileMode.Create);
+                fileXml = new FileStream(fileEDS, FileMode.Create);
                 using (XmlWriter xmlw = XmlWriter.Create(fileXml))
                 {
                     xmlw.WriteStartDocument();
@@ -211,13 +212,17 @@ namespace EDSWorker
             catch (Exception ex)
             {
                 OK = false;
-                dataSet = null;
                 error = ex.Message;                
                 string message = "Ошибка сохранения информации по процессу подписывания файлов в файл ЭЦП " + fileEDS;
                 if (loggerError != null)
                     loggerError.MakeRecord(error);
                 if (loggerJob != null)
                     loggerJob.MakeRecord(message);
+            }
+            finally
+            {
+                if (fileXml != null)
+                    fileXml.Close();
             }
             return OK;
         }
