@@ -59,6 +59,7 @@ namespace RaltaDex
                 if (!usbStorage.CheckStorage(out state))
                 {
                     MessageBox.Show(state, "Внимание", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
                 }
 
                 System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;

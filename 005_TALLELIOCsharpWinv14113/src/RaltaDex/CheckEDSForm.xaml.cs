@@ -205,10 +205,10 @@ namespace RaltaDex
                 else
                 {
                     myLogs.WriteMessageInLogJob("Загрузка СОК");
-                    dgvCheckEDS["ResultOperationCheck", numberRow].Value = "Не валидна";
+                    SetDataGridViewValue("ResultOperationCheck", numberRow, "Не валидна");
                     rowUser["CertificateCheck"] = reasonFileCok;
                     myprogressBar.Finish();
-                    dgvCheckEDS["Report", numberRow].Value = "Отчет";
+                    SetDataGridViewValue("Report", numberRow, "Отчет");
                     myLogs.WriteMessageInLogJob("Результат проверки СОК - Не валиден. Проверка ЭЦП закончена.");
                     numberRow++;
                     continue;
@@ -319,18 +319,18 @@ namespace RaltaDex
                 // Если общий итог не равен размеру то операция не успешна.
                 if (check_count_iteration == ds.Tables["ListFiles"].Rows.Count * 3 + 2)
                 {
-                    dgvCheckEDS["ResultOperationCheck", numberRow].Value = "Валидна";
+                    SetDataGridViewValue("ResultOperationCheck", numberRow, "Валидна");
                     rowUser["SignGeneralCheck"] = "Валидна";
                     myLogs.WriteMessageInLogJob("Общий результат проверки ЭЦП: Валидна");
                 }
                 else
                 {
-                    dgvCheckEDS["ResultOperationCheck", numberRow].Value = "Не валидна";
+                    SetDataGridViewValue("ResultOperationCheck", numberRow, "Не валидна");
                     rowUser["SignGeneralCheck"] = "Не валидна";
                     myLogs.WriteMessageInLogJob("Общий результат проверки ЭЦП: Не валидна");
                 }
 
-                dgvCheckEDS["Report", numberRow].Value = "Отчет";
+                SetDataGridViewValue("Report", numberRow, "Отчет");
                 numberRow++;
 
                 myprogressBar.Finish();
@@ -499,6 +499,15 @@ namespace RaltaDex
                     myLogs.WriteMessageInLogError(err.Message);
                 }));
             }
+        }
+
+        // ячейки таблицы проверки меняются только в потоке окна
+        void SetDataGridViewValue(string columnName, int rowIndex, string value)
+        {
+            this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new System.Threading.ThreadStart(delegate()
+            {
+                dgvCheckEDS[columnName, rowIndex].Value = value;
+            }));
         }
 
         void InitializeDataGridView()

@@ -108,7 +108,7 @@ namespace RaltaDex
             {
                 rootDirectory = System.IO.Path.GetDirectoryName(fileList[0]);
             }
-            return rootDirectory + @"\";
+            return rootDirectory == null ? null : rootDirectory + @"\";
         }
 
         /// <summary>
@@ -710,6 +710,7 @@ namespace RaltaDex
                 foreach (FileSystemWatcher item in fileSystemWatcherList)
                 {
                     item.EnableRaisingEvents = false;
+                    item.Dispose();
                 }
             }
             fileSystemWatcherList.Clear();
@@ -783,10 +784,10 @@ namespace RaltaDex
                 // CHECK EXITS RSC
                 if (!myCheckClass.ExistsRSC(settings))
                 {
+                    myOptions.Sign_RSC = false;
                     MessageBoxResult m = System.Windows.MessageBox.Show("Отсутствует список приостановленных сертификатов." + "\n" + "Продолжить?", "Внимание", MessageBoxButton.YesNo, MessageBoxImage.Information);
                     if (m == MessageBoxResult.No)
                     {
-                        myOptions.Sign_RSC = false;
                         return;
                     }
                 }
@@ -819,7 +820,7 @@ namespace RaltaDex
             {
                 if (!string.IsNullOrEmpty(path))
                 {
-                    path.Trim();
+                    path = path.Trim();
                     string pathDirectory = System.IO.Path.GetDirectoryName(path);
                     if (Directory.Exists(pathDirectory))
                     {
@@ -840,7 +841,7 @@ namespace RaltaDex
             {
                 if (!string.IsNullOrEmpty(path))
                 {
-                    path.Trim();
+                    path = path.Trim();
                     string pathDirectory = System.IO.Path.GetDirectoryName(path);
                     if (Directory.Exists(pathDirectory))
                     {
@@ -862,7 +863,7 @@ namespace RaltaDex
             {
                 if (!string.IsNullOrEmpty(pathDirectory))
                 {
-                    pathDirectory.Trim();
+                    pathDirectory = pathDirectory.Trim();
                     string fullPath = System.IO.Path.GetFullPath(pathDirectory);
                     string pathDirectoryNew = System.IO.Path.GetDirectoryName(fullPath);
                     if (Directory.Exists(pathDirectoryNew))
@@ -1149,10 +1150,10 @@ namespace RaltaDex
                 // CHECK EXITS RSC
                 if (!myCheckClass.ExistsRSC(settings))
                 {
+                    myOptions.Sign_RSC = false;
                     MessageBoxResult m = System.Windows.MessageBox.Show("Отсутствует список приостановленных сертификатов." + "\n" + "Продолжить?", "Внимание", MessageBoxButton.YesNo, MessageBoxImage.Information);
                     if (m == MessageBoxResult.No)
                     {
-                        myOptions.Sign_RSC = false;
                         return;
                     }
                 }
@@ -1258,13 +1259,14 @@ namespace RaltaDex
                     
                     Directory.CreateDirectory(directoryTempFile);
 
-                System.IO.FileStream fs = new FileStream(pathText, FileMode.Create);
-
-                string Cert = ds.Tables["Users"].Rows[indexRow]["Certificate"].ToString();
-                Byte[] bytesCert = Convert.FromBase64String(Cert);
-                fs.Write(bytesCert, 0, bytesCert.Length);
-                fs.Flush();
-                fs.Close();
+                using (System.IO.FileStream fs = new FileStream(pathText, FileMode.Create))
+                {
+                    string Cert = ds.Tables["Users"].Rows[indexRow]["Certificate"].ToString();
+                    Byte[] bytesCert = Convert.FromBase64String(Cert);
+                    fs.Write(bytesCert, 0, bytesCert.Length);
+                    fs.Flush();
+                    fs.Close();
+                }
                 Process.Start(pathText);
             }
             catch (Exception ex)
@@ -1627,10 +1629,10 @@ namespace RaltaDex
                 // CHECK EXITS RSC
                 if (!myCheckClass.ExistsRSC(settings))
                 {
+                    myOptions.Sign_RSC = false;
                     MessageBoxResult m = System.Windows.MessageBox.Show("Отсутствует список приостановленных сертификатов." + "\n" + "Продолжить?", "Внимание", MessageBoxButton.YesNo, MessageBoxImage.Information);
                     if (m == MessageBoxResult.No)
                     {
-                        myOptions.Sign_RSC = false;
                         return;
                     }
                 }
@@ -1661,6 +1663,11 @@ namespace RaltaDex
         {
             try
             {
+                // путь изменён вручную: прежний результат проверки к нему не относится
+                if (e != null)
+                {
+                    tbCheckCertificate_ResultCheckSign.Clear();
+                }
                 if (File.Exists(tbCheckCertificate_PathForCheckCertificate.Text))
                 {
                     btRepotr.IsEnabled = true;
@@ -2379,6 +2386,7 @@ namespace RaltaDex
         private void cbRSC_Unchecked(object sender, RoutedEventArgs e)
         {
             tbSettings_PathRSC.IsEnabled = false;
+            btSettings_SelectPathSPC.IsEnabled = false;
         }
 
         /// <summary>
@@ -2699,13 +2707,13 @@ namespace RaltaDex
             System.Windows.Forms.TreeNode tr = null;
             try
             {
+                trViewSelectFilesAndFolder.LabelEdit = false;
                 if (e.Label == null)
                 {
                     return;
                 }
                 tr = this.trViewSelectFilesAndFolder.SelectedNode;
                 string OldPath = tr.FullPath;
-                trViewSelectFilesAndFolder.LabelEdit = true;
                 if (System.IO.File.Exists(OldPath))
                 {
                     System.IO.File.Move(OldPath, System.IO.Path.Combine(tr.Parent.FullPath, e.Label));

@@ -122,14 +122,18 @@ namespace RaltaDex
 
         public static string GetSerialNumberCertificate(byte[] certCert)
         {
-            X509Certificate2 cert = new X509Certificate2(certCert);
-            return cert.GetSerialNumberString();
+            using (X509Certificate2 cert = new X509Certificate2(certCert))
+            {
+                return cert.GetSerialNumberString();
+            }
         }
 
         public static string GetSerialNumberCertificate(string pathCertificate)
         {
-            X509Certificate2 cert = new X509Certificate2(pathCertificate);
-            return cert.GetSerialNumberString();
+            using (X509Certificate2 cert = new X509Certificate2(pathCertificate))
+            {
+                return cert.GetSerialNumberString();
+            }
         }
 
       
@@ -138,13 +142,12 @@ namespace RaltaDex
         {
             string name = "";
 
-            X509Certificate2 cert = new X509Certificate2(certCert);
-
-
-            var parserCert = ParserCertificate.ParserCertificate.ParseCertificateSubject(cert.Subject);
+            using (X509Certificate2 cert = new X509Certificate2(certCert))
+            {
+                var parserCert = ParserCertificate.ParserCertificate.ParseCertificateSubject(cert.Subject);
            
                 parserCert.TryGetValue("CN", out name);
-            
+            }
             return name;
 
         }
@@ -153,13 +156,13 @@ namespace RaltaDex
         {
             
 
-            X509Certificate2 cert = new X509Certificate2(pathCert);
-
-            var parserCert = ParserCertificate.ParserCertificate.ParseCertificateSubject(cert.Subject);
             string name = "";
+            using (X509Certificate2 cert = new X509Certificate2(pathCert))
+            {
+                var parserCert = ParserCertificate.ParserCertificate.ParseCertificateSubject(cert.Subject);
 
-            parserCert.TryGetValue("CN", out name);
-
+                parserCert.TryGetValue("CN", out name);
+            }
             return name;
         }
 

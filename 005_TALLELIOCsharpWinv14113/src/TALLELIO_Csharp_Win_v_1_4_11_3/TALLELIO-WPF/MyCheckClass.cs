@@ -37,7 +37,7 @@ namespace RaltaDex
 
 
 
-            if (dir == dir2Str)
+            if (string.Equals(dir, dir2Str, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }

@@ -90,7 +90,7 @@ namespace RaltaDex
 
            
             var openKey2 = Registry.LocalMachine.OpenSubKey(@"Software\Melnotro Group\RaltaDex");
-            this.PathRaltaDex = Convert.ToString(openKey2.GetValue("FullPathRaltaDex"));     
+            this.PathRaltaDex = Convert.ToString(openKey2?.GetValue("FullPathRaltaDex"));     
   
         }
         public string PathSaveResultSign { get; set; }

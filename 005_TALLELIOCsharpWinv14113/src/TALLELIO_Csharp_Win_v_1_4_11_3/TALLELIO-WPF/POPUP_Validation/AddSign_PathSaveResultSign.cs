@@ -20,7 +20,7 @@ public class AddSign_PathSaveResultSign : ValidationRule
             string str = value as string;
             if (str != null)
             {
-                str.Trim();
+                str = str.Trim();
             }
             if (string.IsNullOrEmpty(str))
             {
@@ -31,7 +31,7 @@ public class AddSign_PathSaveResultSign : ValidationRule
             if (File.Exists(CheckExistsFile(str)))
             {
 
-                    if (Path.GetExtension(str) == ".sign")
+                    if (Path.GetExtension(str).ToLowerInvariant() == ".sign")
                 {
                         var ds = ReadData(out state, InitializeSettings(), str);
 
@@ -70,7 +70,7 @@ public class AddSign_PathSaveResultSign : ValidationRule
         string dirName = Path.GetDirectoryName(str);
         string fileName = Path.GetFileName(str);
 
-        return dirName + "\\" + fileName;
+        return Path.Combine(dirName, fileName);
 
 
     }

@@ -13,7 +13,7 @@ namespace RaltaDex
                 string str = value as string;
                 if (str != null)
                 {
-                    str.Trim();
+                    str = str.Trim();
                 }
                 if (string.IsNullOrEmpty(str))
                 {
@@ -23,7 +23,7 @@ namespace RaltaDex
 
                 if (File.Exists(str))
                 {
-                    if (Path.GetExtension(str) == ".der")
+                    if (Path.GetExtension(str).ToLowerInvariant() == ".der")
                     {
                         return new ValidationResult(true, null);
                     }

@@ -14,24 +14,31 @@ namespace RaltaDex
         {
             if (cbLogWork)
             {
-                string str = value as string;
-                if (str != null)
+                try
                 {
-                    str.Trim();
-                }
-                if (string.IsNullOrEmpty(str))
-                {
-                    return new ValidationResult(false, "Необходимо указать путь к журналу работы программы.");
-                }
+                    string str = value as string;
+                    if (str != null)
+                    {
+                        str = str.Trim();
+                    }
+                    if (string.IsNullOrEmpty(str))
+                    {
+                        return new ValidationResult(false, "Необходимо указать путь к журналу работы программы.");
+                    }
 
-                // получаем существует ли дирректория, а также получаем имя файла
-                if (Directory.Exists(Path.GetDirectoryName(str)) & (!string.IsNullOrEmpty(Path.GetFileName(str))))
-                {
-                    return new ValidationResult(true, null);
+                    // получаем существует ли дирректория, а также получаем имя файла
+                    if (Directory.Exists(Path.GetDirectoryName(str)) & (!string.IsNullOrEmpty(Path.GetFileName(str))))
+                    {
+                        return new ValidationResult(true, null);
+                    }
+                    else
+                    {
+                        return new ValidationResult(false, "Необходимо указать правильный путь к журналу работы программы.");
+                    }
                 }
-                else
+                catch (Exception ex)
                 {
-                    return new ValidationResult(false, "Необходимо указать правильный путь к журналу работы программы.");
+                    return new ValidationResult(false, ex.Message);
                 }
             }
             return new ValidationResult(true, null);

@@ -15,24 +15,31 @@ namespace RaltaDex
         {
             if (cbRSC)
             {
-                string str = value as string;
-                if (str != null)
+                try
                 {
-                    str.Trim();
-                }
-                if (string.IsNullOrEmpty(str))
-                {
-                    return new ValidationResult(false, "Необходимо указать путь к списку отозванных сертификатов.");
-                }
+                    string str = value as string;
+                    if (str != null)
+                    {
+                        str = str.Trim();
+                    }
+                    if (string.IsNullOrEmpty(str))
+                    {
+                        return new ValidationResult(false, "Необходимо указать путь к списку отозванных сертификатов.");
+                    }
 
-                // получаем существует ли дирректория, а также получаем имя файла
-                if (Directory.Exists(Path.GetDirectoryName(str)) & (!string.IsNullOrEmpty(Path.GetFileName(str))))
-                {
-                    return new ValidationResult(true, null);
+                    // получаем существует ли дирректория, а также получаем имя файла
+                    if (Directory.Exists(Path.GetDirectoryName(str)) & (!string.IsNullOrEmpty(Path.GetFileName(str))))
+                    {
+                        return new ValidationResult(true, null);
+                    }
+                    else
+                    {
+                        return new ValidationResult(false, "Необходимо указать правильный путь к списку отозванных сертификатов.");
+                    }
                 }
-                else
+                catch (Exception ex)
                 {
-                    return new ValidationResult(false, "Необходимо указать правильный путь к списку отозванных сертификатов.");
+                    return new ValidationResult(false, ex.Message);
                 }
             }
 

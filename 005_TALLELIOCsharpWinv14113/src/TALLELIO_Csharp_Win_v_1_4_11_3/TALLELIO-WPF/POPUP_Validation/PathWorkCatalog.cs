@@ -15,7 +15,7 @@ namespace RaltaDex
                 string str = value as string;
                 if (str != null)
                 {
-                    str.Trim();
+                    str = str.Trim();
                 }
                 if (string.IsNullOrEmpty(str))
                 {
