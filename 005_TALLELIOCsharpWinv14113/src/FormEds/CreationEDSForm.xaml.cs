@@ -466,6 +466,8 @@ namespace RaltaDex
             try
             {
                 string pathSaveEDS = myOptions.PathSaveResultSign;
+                if (e.Cancelled || stopStream)//Процесс подписывания отменён пользователем: данные неполные, окно уже закрыто
+                    return;
                 if (e.Error == null)//Процесс подписывания завершился успешно
                 {
                     if (WriteEDSFile(myOptions.PathSaveResultSign))
