@@ -56,7 +56,7 @@ namespace ParserCertificate
 
                 int valTailIndex = subject.IndexOf(valDelimiter, valEndIndex);
 
-                String str = subject.Substring(index, keyEndIndex - index);
+                String key = subject.Substring(index, keyEndIndex - index);
                 String valEnd;
 
                 if (valTailIndex < 0)
@@ -72,7 +72,7 @@ namespace ParserCertificate
 
                 valEnd = valBuilder.ToString();
 
-                map[str] = MyPersonalDataStringTrim(valEnd);
+                map[key] = MyPersonalDataStringTrim(valEnd);
 
                 if (valTailIndex < 0)
                 {
@@ -120,9 +120,7 @@ namespace ParserCertificate
         {
             using (X509Certificate2 x509 = new X509Certificate2(cert))
             {
-                String name = BuildCertificateInfo(x509);
-
-                return name;
+                return BuildCertificateInfo(x509);
             }
         }
 
