@@ -4,7 +4,6 @@ using System.Text;
 using CALDANIX;
 using Melnotro.Crypto;
 using Melnotro.Cryptography;
-using MelnoTro.Crypto;
 using Xunit;
 
 namespace Security.Tests

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Windows.Forms;
 using Melnotro.Crypto;
 using Melnotro.Cryptography;
-using MelnoTro.Crypto;
 using RaltaDex;
 using Xunit;
 

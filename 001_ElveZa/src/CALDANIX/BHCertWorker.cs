@@ -18,7 +18,7 @@ namespace CALDANIX
 
         private static void Error(string message, bool checkLastError)
         {
-            if (checkLastError == true)
+            if (checkLastError)
             {
                 string certapiMessage = null;
                 CertAPI.CERTAPIGetLastError(out certapiMessage);
@@ -392,8 +392,7 @@ namespace CALDANIX
             IntPtr cmfContext,
             string workDir)
         {
-            var res = CERTAPI_RESULT.CERTAPI_OK;
-            res = CertAPI.CERTAPISetWorkPath(workDir);
+            var res = CertAPI.CERTAPISetWorkPath(workDir);
             if (res == CERTAPI_RESULT.CERTAPI_OK)
                 res = CertAPI.CERTAPIGetKeysFromCertificate(cert, (uint)(int)cmfContext);
             if (res == CERTAPI_RESULT.CERTAPI_OK)
@@ -569,11 +568,11 @@ namespace CALDANIX
         }
         public static DateTime PVNotBefore(PeriodValidity Pv)
         {
-            return new DateTime((int)Pv.beginYear, (int)Pv.beginMonth, (int)Pv.beginDay, (int)Pv.beginHour, (int)Pv.beginMinute, (int)Pv.beginSecond);
+            return new DateTime(Pv.beginYear, Pv.beginMonth, Pv.beginDay, Pv.beginHour, Pv.beginMinute, Pv.beginSecond);
         }
         public static DateTime PVNotAfter(PeriodValidity Pv)
         {
-            return new DateTime((int)Pv.endYear, (int)Pv.endMonth, (int)Pv.endDay, (int)Pv.endHour, (int)Pv.endMinute, (int)Pv.endSecond);
+            return new DateTime(Pv.endYear, Pv.endMonth, Pv.endDay, Pv.endHour, Pv.endMinute, Pv.endSecond);
         }
 
         private static void GetLastError(out String message)

@@ -977,9 +977,7 @@ namespace CALDANIX
 			  BHCertWorker.GetCertificateKeys(cert, crypto.GetContext(), schemasDir);
 
 			  // Проверка ЭЦП
-			  bool ret = crypto.CheckEDS(data, eds);
-							  
-			  return ret;			  
+			  return crypto.CheckEDS(data, eds);
 			}
 		}
 		
@@ -1431,8 +1429,7 @@ namespace CALDANIX
 			  // Чтение сертификата
 			  BHCertWorker.GetCertificateKeys(cert, crypto.GetContext(), schemasDir);
 			  // Проверка посылки
-			  bool ret = crypto.CMFAuthToken2Check(rand, id, token);
-			  return ret;
+			  return crypto.CMFAuthToken2Check(rand, id, token);
 			}
 		}
 	}

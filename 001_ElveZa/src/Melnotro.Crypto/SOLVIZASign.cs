@@ -6,7 +6,7 @@ using CMF30NET;
 using CALDANIX;
 using Melnotro.Crypto;
 
-namespace MelnoTro.Crypto
+namespace Melnotro.Crypto
 {
     /// <summary>
     /// Выработка/проверка ЭЦП
@@ -15,7 +15,7 @@ namespace MelnoTro.Crypto
     {
 	 private bool manualCreateContextAndReadCryptContainer = false;
         private StreamConverter streamConverter;
-        private BlockFinish _blockFinroshed;
+        private BlockFinish _blockFinished;
         private ManualResetEvent ev;
         private IntPtr cmfContext = IntPtr.Zero;
         private IPersonalStorage storage;
@@ -26,7 +26,7 @@ namespace MelnoTro.Crypto
 		//здесь сохраняем переданный файл с путём к схемам на время проверки
 		private string schemasPath;
 
-        #region собъии
+        #region события
         /// <summary>
         /// Прогресс конвертирования
         /// </summary>
@@ -34,11 +34,11 @@ namespace MelnoTro.Crypto
         {
             add
             {
-                _blockFinroshed += value;
+                _blockFinished += value;
             }
             remove
             {
-                _blockFinroshed -= value;
+                _blockFinished -= value;
             }
         }
         #endregion
@@ -330,9 +330,9 @@ namespace MelnoTro.Crypto
 
         void streamConverter_BlockFinished(ulong bytes)
 		{
-			if (_blockFinroshed != null)
+			if (_blockFinished != null)
 			{
-				_blockFinroshed(bytes);
+				_blockFinished(bytes);
 			}
 		}
 
@@ -568,7 +568,7 @@ namespace MelnoTro.Crypto
 
 		public void Dispose()
         {
-            bool metkasStateChanged = false;
+            bool stopStream = false;
 
             // освобождение библиотеки
             if (cmfContext != IntPtr.Zero && !manualCreateContextAndReadCryptContainer)
@@ -578,7 +578,7 @@ namespace MelnoTro.Crypto
                     // сохранение данных в файл ключа
                     if (storage != null)
                     {
-                        storage.Write(cmfContext, ref metkasStateChanged);
+                        storage.Write(cmfContext, ref stopStream);
                     }
                 }
                 finally

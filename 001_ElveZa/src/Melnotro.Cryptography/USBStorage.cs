@@ -81,7 +81,7 @@ namespace Melnotro.Cryptography
                     throw new Exception("НКИ не подключен.");
                 }
 
-                string containerFile = System.IO.Path.Combine(new System.IO.DriveInfo(this.driveLetter).RootDirectory.FullName, "Container.ccn");
+                string containerFile = System.IO.Path.Combine(di.RootDirectory.FullName, "Container.ccn");
                 if (!System.IO.File.Exists(containerFile))
                 {
                     throw new Exception("Криптоконтейнер не найден.");
@@ -223,7 +223,7 @@ namespace Melnotro.Cryptography
                 throw new Exception("НКИ не подключен.");
             }
 
-            string certFile = System.IO.Path.Combine(new System.IO.DriveInfo(this.driveLetter).RootDirectory.FullName, "Certificate.der");
+            string certFile = System.IO.Path.Combine(di.RootDirectory.FullName, "Certificate.der");
             if (!System.IO.File.Exists(certFile))
             {
                 throw new Exception("Файл с сертификатом не найден.");
@@ -242,7 +242,7 @@ namespace Melnotro.Cryptography
                 throw new Exception("НКИ не подключен.");
             }
 
-            string certFile = System.IO.Path.Combine(new System.IO.DriveInfo(this.driveLetter).RootDirectory.FullName, "CertificateCA.der");
+            string certFile = System.IO.Path.Combine(di.RootDirectory.FullName, "CertificateCA.der");
             if (!System.IO.File.Exists(certFile))
             {
                 throw new Exception("Файл с сертификатом УЦ не найден.");
@@ -263,7 +263,7 @@ namespace Melnotro.Cryptography
                     throw new Exception("НКИ не подключен.");
                 }
 
-                string schemasPath = System.IO.Path.Combine(new System.IO.DriveInfo(this.driveLetter).RootDirectory.FullName, "Schemas");
+                string schemasPath = System.IO.Path.Combine(di.RootDirectory.FullName, "Schemas");
                 if (!System.IO.Directory.Exists(schemasPath))
                 {
                     throw new Exception("Директория со схемами разбора сертификатов не найдена.");
@@ -286,14 +286,14 @@ namespace Melnotro.Cryptography
                 return false;
             }
             
-            string containerFile = System.IO.Path.Combine(new System.IO.DriveInfo(this.driveLetter).RootDirectory.FullName,"Container.ccn");
+            string containerFile = System.IO.Path.Combine(di.RootDirectory.FullName,"Container.ccn");
             if (!System.IO.File.Exists(containerFile))
             {
                 state = "На НКИ не найден файл с криптоконтейнером.";
                 return false;
             }
 
-            string certFile = System.IO.Path.Combine(new System.IO.DriveInfo(this.driveLetter).RootDirectory.FullName,"Certificate.der");
+            string certFile = System.IO.Path.Combine(di.RootDirectory.FullName,"Certificate.der");
             if (!System.IO.File.Exists(certFile))
             {
                 state = "На НКИ не найден файл с сертификатом открытого ключа.";

@@ -1,6 +1,5 @@
 using Melnotro.Crypto;
 using Melnotro.Cryptography;
-using MelnoTro.Crypto;
 using BHSettings;
 using EDSWorker;
 using System;

@@ -367,7 +367,7 @@ namespace RaltaDex
                 // Данные ЭЦП
                 var _eds = MyConverter.StringToBytes(eds);
 
-                using (Melnotro.Crypto.IBHMSignCheck _sign = new MelnoTro.Crypto.SOLVIZASign(this.cmfContext, _cert, _eds, certSchemasDir, manualResetEvent))
+                using (Melnotro.Crypto.IBHMSignCheck _sign = new Melnotro.Crypto.SOLVIZASign(this.cmfContext, _cert, _eds, certSchemasDir, manualResetEvent))
                 {
                     _sign.ProgressHandler += sign_ProgressHandler;
                     _sign.BytesProgress = 1024;
@@ -402,7 +402,7 @@ namespace RaltaDex
                 // Данные ЭЦП
                 var _eds = MyConverter.StringToBytes(edsFile);
 
-                using (Melnotro.Crypto.IBHMSignCheck _sign = new MelnoTro.Crypto.SOLVIZASign(cmfContext, cert, _eds, certSchemasDir, manualResetEvent))
+                using (Melnotro.Crypto.IBHMSignCheck _sign = new Melnotro.Crypto.SOLVIZASign(cmfContext, cert, _eds, certSchemasDir, manualResetEvent))
                 {
                     _sign.ProgressHandler += sign_ProgressHandler;
                     _sign.BytesProgress = 1024;
@@ -432,7 +432,7 @@ namespace RaltaDex
                 // Данные файла
                 var _fileName = MyConverter.StrToByteArray(fileName);
 
-                using (Melnotro.Crypto.IBHMSignCheck _sign = new MelnoTro.Crypto.SOLVIZASign(this.cmfContext, cert, _edsFileName, certSchemasDir, manualResetEvent))
+                using (Melnotro.Crypto.IBHMSignCheck _sign = new Melnotro.Crypto.SOLVIZASign(this.cmfContext, cert, _edsFileName, certSchemasDir, manualResetEvent))
                 {
                     _sign.ProgressHandler += sign_ProgressHandler;
                     _sign.BytesProgress = 1024;
@@ -464,7 +464,7 @@ namespace RaltaDex
                 //Данные ЭЦП
                 var _edsFileName = MyConverter.StringToBytes(edsDateTime);
 
-                using (Melnotro.Crypto.IBHMSignCheck _sign = new MelnoTro.Crypto.SOLVIZASign(this.cmfContext, cert, _edsFileName, certSchemasDir, manualResetEvent))
+                using (Melnotro.Crypto.IBHMSignCheck _sign = new Melnotro.Crypto.SOLVIZASign(this.cmfContext, cert, _edsFileName, certSchemasDir, manualResetEvent))
                 {
                     _sign.ProgressHandler += sign_ProgressHandler;
                     _sign.BytesProgress = 1024;
