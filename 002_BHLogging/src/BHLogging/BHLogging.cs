@@ -29,7 +29,6 @@ namespace Melnotro.Components
             bool returnResult = logs.Count == 0;
             MakeRecordD[] del = new MakeRecordD[logs.Count];
             IAsyncResult[] a = new IAsyncResult[logs.Count];
-            System.Threading.WaitHandle[] activeDel = new System.Threading.WaitHandle[logs.Count];
 
             for (int i = 0; i < logs.Count; i++)
             {
@@ -37,7 +36,6 @@ namespace Melnotro.Components
                 del[i] = newDel;
                 IAsyncResult iars = newDel.BeginInvoke(message, null, null);
                 a[i] = iars;
-                activeDel[i] = iars.AsyncWaitHandle;
             }
 
             for (int i = 0; i < logs.Count; i++)

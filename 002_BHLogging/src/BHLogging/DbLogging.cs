@@ -33,24 +33,24 @@ namespace Melnotro.Components
             try
             {
                 string str = "INSERT INTO Logs(MessageName,LevelName,TimeName) VALUES (@MessageName,@LevelName,@TimeName)";
-                DbProviderFactory fabr = DbProviderFactories.GetFactory(providerName);
-                cn = fabr.CreateConnection();
+                DbProviderFactory factory = DbProviderFactories.GetFactory(providerName);
+                cn = factory.CreateConnection();
                 cn.ConnectionString = strConnection;
 
                 cn.Open();
-                DbParameter par1 = fabr.CreateParameter();
+                DbParameter par1 = factory.CreateParameter();
                 par1.ParameterName = "@MessageName";
-                par1.Value = messageName.ToString();
+                par1.Value = messageName;
 
-                DbParameter par2 = fabr.CreateParameter();
+                DbParameter par2 = factory.CreateParameter();
                 par2.ParameterName = "@LevelName";
                 par2.Value = DBNull.Value;
 
-                DbParameter par3 = fabr.CreateParameter();
+                DbParameter par3 = factory.CreateParameter();
                 par3.ParameterName = "@TimeName";
                 par3.Value = DateTime.Now.ToString();
 
-                using (DbCommand cmd = fabr.CreateCommand())
+                using (DbCommand cmd = factory.CreateCommand())
                 {
                     cmd.Parameters.Add(par1);
                     cmd.Parameters.Add(par2);
@@ -83,7 +83,7 @@ namespace Melnotro.Components
 
         #endregion
 
-        #region MR Dispose
+        #region Dispose
 
         public void Dispose()
         {

@@ -11,8 +11,6 @@ namespace Melnotro.Components
 
         public TextFileDate(string directoryPath, string prefix, string name)
         {
-            string pNameFile = null;
-
             this.name = name;
 
             try
@@ -24,14 +22,12 @@ namespace Melnotro.Components
 
                 if (string.IsNullOrEmpty(prefix))
                 {
-                    pNameFile = directoryPath + System.DateTime.Today.ToShortDateString().Replace('/', '.');
+                    pathName = directoryPath + System.DateTime.Today.ToShortDateString().Replace('/', '.');
                 }
                 else
                 {
-                    pNameFile = directoryPath + prefix + "_" + System.DateTime.Today.ToShortDateString().Replace('/', '.') + ".log";
+                    pathName = directoryPath + prefix + "_" + System.DateTime.Today.ToShortDateString().Replace('/', '.') + ".log";
                 }
-
-                pathName = pNameFile;
             }
             catch (Exception ex)
             {

@@ -13,14 +13,12 @@ namespace Melnotro.Components
         private string directoryPath;
         private string name;
         private string prefix;
-        private string constPeremHash = " ||HASH: ";
+        private string hashMark = " ||HASH: ";
 
         #region Construct
 
         public TextFileDateHash(string directoryPath, string prefix, string name)
         {
-            string pNameFile = null;
-
             this.directoryPath = directoryPath;
             this.name = name;
             this.prefix = prefix;
@@ -35,21 +33,19 @@ namespace Melnotro.Components
                 System.DateTime today = System.DateTime.Today;
 
                 System.Globalization.CultureInfo cult = System.Globalization.CultureInfo.CreateSpecificCulture("ru-RU");
-                string pattenDate = cult.DateTimeFormat.SortableDateTimePattern;
-                String dataTime = today.ToString(pattenDate);
-                dataTime = dataTime.Substring(0, dataTime.IndexOf("T"));
+                string patternDate = cult.DateTimeFormat.SortableDateTimePattern;
+                String dateText = today.ToString(patternDate);
+                dateText = dateText.Substring(0, dateText.IndexOf("T"));
 
 
                 if (string.IsNullOrEmpty(prefix))
                 {
-                    pNameFile = directoryPath + dataTime;
+                    pathName = directoryPath + dateText;
                 }
                 else
                 {
-                    pNameFile = directoryPath + prefix + "_" + dataTime + ".log";
+                    pathName = directoryPath + prefix + "_" + dateText + ".log";
                 }
-
-                pathName = pNameFile;
             }
             catch (Exception ex)
             {
@@ -93,7 +89,7 @@ namespace Melnotro.Components
 
                     if (filesSortNamesWithDate.Length != 0)
                     {
-                        lastFile = LastFileWithListFileSotrOnDate(filesSortNamesWithDate);
+                        lastFile = LastFileOfSortedList(filesSortNamesWithDate);
 
                         lastHashNote = ReadLastHashString(lastFile);
                         //Формирование нового сообщения
@@ -101,13 +97,13 @@ namespace Melnotro.Components
 
                         newHash = WorkHash(newMessage);
 
-                        File.AppendAllText(pathName, strtime + " " + message + " " + constPeremHash + newHash + "\n");
+                        File.AppendAllText(pathName, strtime + " " + message + " " + hashMark + newHash + "\n");
                         return returnResult;
                     }
                 }
                 lastHashNote = ReadLastHashString(pathName);
                 newHash = WorkHash(message + lastHashNote);
-                File.AppendAllText(pathName, strtime + " " + message + constPeremHash + newHash + "\n");
+                File.AppendAllText(pathName, strtime + " " + message + hashMark + newHash + "\n");
                 error = null;
             }
             catch (Exception ex)
@@ -135,17 +131,17 @@ namespace Melnotro.Components
                 return null;
             }
 
-            int indexStart = fileAllLines[sizeBuf - 1].IndexOf(constPeremHash);
+            int indexStart = fileAllLines[sizeBuf - 1].IndexOf(hashMark);
 
             if (indexStart == -1)
             {
                 return null;
             }
 
-            return fileAllLines[sizeBuf - 1].Substring(indexStart + constPeremHash.Length);
+            return fileAllLines[sizeBuf - 1].Substring(indexStart + hashMark.Length);
         }
 
-        private string LastFileWithListFileSotrOnDate(string[] fileList)
+        private string LastFileOfSortedList(string[] fileList)
         {
             string returnString = null;
 
@@ -173,9 +169,8 @@ namespace Melnotro.Components
                 }
                 return false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string s = ex.Message;
                 return false;
             }
         }

@@ -65,7 +65,7 @@ namespace Melnotro.Components
 
         #endregion
 
-        #region MR IDisposable
+        #region IDisposable
 
         public void Dispose()
         {

@@ -13,7 +13,7 @@ namespace Melnotro.Components
 
         private Exception error;
         private string name;
-        private string constPeremHash = " ||HASH: ";
+        private string hashMark = " ||HASH: ";
 
         #region Construct
         public TextFileLoggingHash(string filePath, string name, string divider)
@@ -62,7 +62,7 @@ namespace Melnotro.Components
                 string firstPartString = DateTime.Now + " " + message;
 
                 string lastHash = ReadLastHashString();
-                string text = firstPartString + constPeremHash + WorkHash(firstPartString + lastHash) + "\n";
+                string text = firstPartString + hashMark + WorkHash(firstPartString + lastHash) + "\n";
                 File.AppendAllText(path, text);
                 error = null;
             }
@@ -88,17 +88,17 @@ namespace Melnotro.Components
                     return null;
                 }
 
-                string stringMassive = fileLines[fileLines.Length - 1];
-                if (stringMassive != null)
+                string lastLine = fileLines[fileLines.Length - 1];
+                if (lastLine != null)
                 {
-                    int posStart = stringMassive.LastIndexOf(constPeremHash);
+                    int posStart = lastLine.LastIndexOf(hashMark);
 
                     if (posStart == -1)
                     {
                         return null;
                     }
 
-                    returnString = stringMassive.Substring(posStart + constPeremHash.Length);
+                    returnString = lastLine.Substring(posStart + hashMark.Length);
                 }
             }
 
@@ -109,7 +109,7 @@ namespace Melnotro.Components
 
         #endregion
 
-        #region MR IDisposable
+        #region IDisposable
 
         public void Dispose()
         {

@@ -87,14 +87,14 @@ namespace Melnotro.Components
 
                 XmlElement xr = xmlDoc.CreateElement("Table");
                 XmlNode xn = xmlDoc.DocumentElement;
-                XmlNode Name1 = xmlDoc.CreateElement("MessageName");
-                XmlNode Name2 = xmlDoc.CreateElement("TimeName");
+                XmlNode messageNode = xmlDoc.CreateElement("MessageName");
+                XmlNode timeNode = xmlDoc.CreateElement("TimeName");
 
-                Name1.InnerText = messageName;
-                Name2.InnerText = dt.ToString();
+                messageNode.InnerText = messageName;
+                timeNode.InnerText = dt.ToString();
 
-                xr.AppendChild(Name1);
-                xr.AppendChild(Name2);
+                xr.AppendChild(messageNode);
+                xr.AppendChild(timeNode);
 
                 xn.AppendChild(xr);
 
@@ -112,7 +112,7 @@ namespace Melnotro.Components
 
         #endregion
 
-        #region вариант типа интерфейса
+        #region IDisposable
 
         public void Dispose()
         {
@@ -121,7 +121,7 @@ namespace Melnotro.Components
 
         #endregion
 
-        #region вариант без интерфейса
+        #region Чтение журнала
 
         public string[] ReadNextRecord()
         {
@@ -135,7 +135,7 @@ namespace Melnotro.Components
                 // запись MakeRecord: MessageName, TimeName
                 string[] returnNote = new string[2];
                 returnNote[0] = ds.Tables[0].Rows[currentPointer].ItemArray[0].ToString();
-                returnNote[1] = ((string)ds.Tables[0].Rows[currentPointer].ItemArray[1]).ToString();
+                returnNote[1] = (string)ds.Tables[0].Rows[currentPointer].ItemArray[1];
                 currentPointer++;
 
                 return returnNote;
