@@ -140,7 +140,7 @@ namespace CertAPINET
 		public static unsafe CERTAPI_RESULT CERTAPIDecodeCertificateList(uint certContext, byte[] certificateList, out PeriodValidity pDate, uint list, uint keysSignatureContext)
 		{
 			CERTAPI_RESULT result = CERTAPI_RESULT.CERTAPI_ERROR;
-			uint certificateListSize = unchecked((uint)certificateList.Length);
+			uint certificateListSize = (uint)certificateList.Length;
 			fixed (byte* listBuffer = certificateList)
 			{
 				result = DecodeCertificateList(certContext, listBuffer, certificateListSize, out pDate, list, keysSignatureContext);
@@ -157,7 +157,7 @@ namespace CertAPINET
 		{
 			crlListBuffer = null;
 			CERTAPI_RESULT result = CERTAPIMakeCertificateList(crlContext, pDate, certList, keysSignatureContext, out var certificateListSize);
-			if (result != 0)
+			if (result != CERTAPI_RESULT.CERTAPI_OK)
 			{
 				return result;
 			}
@@ -172,7 +172,7 @@ namespace CertAPINET
 		{
 			certificate = null;
 			CERTAPI_RESULT result = CERTAPIMakeCertificate(serialNumber, certIssuerContext, certSubjectContext, pDate, keysUserContext, extList, keysSignatureContext, out var CertificateSize);
-			if (result != 0)
+			if (result != CERTAPI_RESULT.CERTAPI_OK)
 			{
 				return result;
 			}
@@ -186,7 +186,7 @@ namespace CertAPINET
 		public static unsafe CERTAPI_RESULT CERTAPIDecodeCertificate(byte[] Certificate, out string SerialNumber, uint certIssuerContext, uint certSubjectContext, out PeriodValidity pDate, uint keysUserContext, uint keysSignatureContext)
 		{
 			SerialNumber = null;
-			uint certificateSize = unchecked((uint)Certificate.Length);
+			uint certificateSize = (uint)Certificate.Length;
 			sbyte* serialBuffer = stackalloc sbyte[41];
 			CERTAPI_RESULT result;
 			fixed (byte* certificateBuffer = Certificate)
@@ -207,7 +207,7 @@ namespace CertAPINET
 			{
 				return CERTAPI_RESULT.CERTAPI_PARAMETER_INCORRECT;
 			}
-			uint certificateSize = unchecked((uint)certificate.Length);
+			uint certificateSize = (uint)certificate.Length;
 			fixed (byte* certificateBuffer = certificate)
 			{
 				result = GetKeysFromCertificate(certificateBuffer, certificateSize, keysUserContext);
@@ -219,15 +219,15 @@ namespace CertAPINET
 		{
 			skeyIdentifier = null;
 			uint skeyIdentifierSize = 0u;
-			CERTAPI_RESULT result = GetSubjectKeyIdentifier(certificate, unchecked((uint)certificate.Length), null, ref skeyIdentifierSize);
-			if (result != 0)
+			CERTAPI_RESULT result = GetSubjectKeyIdentifier(certificate, (uint)certificate.Length, null, ref skeyIdentifierSize);
+			if (result != CERTAPI_RESULT.CERTAPI_OK)
 			{
 				return result;
 			}
 			checked
 			{
 				skeyIdentifier = new byte[(int)skeyIdentifierSize];
-				return GetSubjectKeyIdentifier(certificate, unchecked((uint)certificate.Length), skeyIdentifier, ref skeyIdentifierSize);
+				return GetSubjectKeyIdentifier(certificate, (uint)certificate.Length, skeyIdentifier, ref skeyIdentifierSize);
 			}
 		}
 
@@ -235,7 +235,7 @@ namespace CertAPINET
 		{
 			certificationRequest = null;
 			CERTAPI_RESULT result = CERTAPIMakeCertificationRequest(certUserContext, pDate, keysUserContext, keysSignatureContext, out var certificationRequestSize);
-			if (result != 0 || certificationRequestSize == 0)
+			if (result != CERTAPI_RESULT.CERTAPI_OK || certificationRequestSize == 0)
 			{
 				return result;
 			}
@@ -248,7 +248,7 @@ namespace CertAPINET
 
 		public static CERTAPI_RESULT CERTAPIDecodeCertificationRequest(byte[] certificationRequest, uint certUserContext, ref PeriodValidity pDate, IntPtr keysUserContext, IntPtr keysSignatureContext)
 		{
-			uint certificationRequestSize = unchecked((uint)certificationRequest.Length);
+			uint certificationRequestSize = (uint)certificationRequest.Length;
 			return DecodeCertificationRequest(certificationRequest, certificationRequestSize, certUserContext, ref pDate, keysUserContext, keysSignatureContext);
 		}
 
@@ -287,13 +287,13 @@ namespace CertAPINET
 			crlNumber = string.Empty;
 			try
 			{
-				result = CERTAPIGetNumberListRevocationCertificates(crl, unchecked((uint)crl.Length), null, out var strNumberSize);
+				result = CERTAPIGetNumberListRevocationCertificates(crl, (uint)crl.Length, null, out var strNumberSize);
 				if (result == CERTAPI_RESULT.CERTAPI_OK)
 				{
 					checked
 					{
 						byte[] numberBuffer = new byte[(int)strNumberSize];
-						result = CERTAPIGetNumberListRevocationCertificates(crl, unchecked((uint)crl.Length), numberBuffer, out strNumberSize);
+						result = CERTAPIGetNumberListRevocationCertificates(crl, (uint)crl.Length, numberBuffer, out strNumberSize);
 						if (result == CERTAPI_RESULT.CERTAPI_OK)
 						{
 							crlNumber = System.Text.Encoding.ASCII.GetString(numberBuffer);
