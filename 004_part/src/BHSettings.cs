@@ -51,7 +51,7 @@ namespace BHSettings
                 switch (storageType)
                 {
                     case StorageType.STORAGE_REGISTRY:
-                        return RegistryWorker.GetRegitstryValue(name, registryPath, defValue);
+                        return RegistryWorker.GetRegistryValue(name, registryPath, defValue);
                     default: throw new Exception("Задан неизвестный тип хранилища");
                 }
             }
@@ -71,7 +71,7 @@ namespace BHSettings
         {
             try
             {
-                RegistryWorker.SetRegitstryValue(name, value, registryPath);
+                RegistryWorker.SetRegistryValue(name, value, registryPath);
             }
             catch (Exception ex)
             {

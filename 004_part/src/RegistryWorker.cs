@@ -37,7 +37,7 @@ namespace BHSettings
         /// <param name="path">Имя ветки</param>
         /// <param name="defaultValue">Значение по умолчанию </param>
         /// <returns>Значение из реестра </returns>
-        public static object GetRegitstryValue(string paramName, string path, object defaultValue)
+        public static object GetRegistryValue(string paramName, string path, object defaultValue)
         {
             try
             {
@@ -56,7 +56,7 @@ namespace BHSettings
         /// <param name="name">Имя</param>
         /// <param name="value">Значение</param>
         /// <param name="path">Имя ветви</param>
-        public static void SetRegitstryValue(string name, object value, string path)
+        public static void SetRegistryValue(string name, object value, string path)
         {
             try
             {
