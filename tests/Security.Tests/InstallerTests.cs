@@ -23,7 +23,7 @@ namespace Security.Tests
         [Fact]
         public void DefaultSettingsWrittenAndRead()
         {
-            new Installer1().CreatSettingInRegistry();
+            new Installer1().CreateSettingsInRegistry();
             var settings = new BHSettings.BHSettings(BHSettings.StorageType.STORAGE_REGISTRY, @"HKEY_CURRENT_USER\Software\Melnotro Group\RaltaDex\Settings");
             Assert.Equal(Install + "Logs/LogWork.log", settings.GetValue("tbSettings_PathLogsWork", null));
             Assert.Equal(Install + "Logs/LogError.log", settings.GetValue("tbSettings_PathLogsError", null));

@@ -14,9 +14,9 @@ namespace RaltaDexInstaller
 
         public static void Associate(string description, string icon)
         {
-            RegistryKey allK = Registry.LocalMachine.OpenSubKey(@"Software\Melnotro Group\RaltaDex", true);
-            string expath = Convert.ToString(allK.GetValue("FullPathRaltaDex"));
-            allK.Close();
+            RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Melnotro Group\RaltaDex", true);
+            string expath = Convert.ToString(key.GetValue("FullPathRaltaDex"));
+            key.Close();
 
             Registry.ClassesRoot.CreateSubKey(FILE_EXTENSION)
                 .SetValue("", "RaltaDex.sign");

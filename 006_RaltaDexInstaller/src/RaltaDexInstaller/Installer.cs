@@ -36,18 +36,18 @@ namespace RaltaDexInstaller
             InitializeComponent();
         }
 
-        public string ReadFullPathBHSigh()
+        public string ReadFullPathRaltaDex()
         {
-            RegistryKey allK;
-            allK = Registry.LocalMachine.OpenSubKey(@"Software\Melnotro Group\RaltaDex", true);
-            String expath = Convert.ToString(allK.GetValue("FullPathRaltaDex"));
-            allK.Close();
+            RegistryKey key;
+            key = Registry.LocalMachine.OpenSubKey(@"Software\Melnotro Group\RaltaDex", true);
+            String expath = Convert.ToString(key.GetValue("FullPathRaltaDex"));
+            key.Close();
             return expath;
         }
 
-        public void RegistryOrUnRegistry(string operation)
+        public void RegisterOrUnregister(string operation)
         {
-            string expath = ReadFullPathBHSigh();
+            string expath = ReadFullPathRaltaDex();
             string windir = Environment.GetEnvironmentVariable("WINDIR");
 
             Process myProcess = new Process();
@@ -61,12 +61,12 @@ namespace RaltaDexInstaller
             myProcess.WaitForExit();
         }
 
-        public void CreatSettingInRegistry()
+        public void CreateSettingsInRegistry()
         {
             try
             {
                 settings = new BHSettings.BHSettings(BHSettings.StorageType.STORAGE_REGISTRY, Registry.CurrentUser + @"\Software\Melnotro Group\RaltaDex" + @"\Settings");
-                string expath = ReadFullPathBHSigh();
+                string expath = ReadFullPathRaltaDex();
                 settings.SetValue("tbSettings_PathCertificateCA", "");
                 settings.SetValue("tbSettings_PathCRL", "");
                 settings.SetValue("tbSettings_PathRSC", "");
@@ -87,14 +87,14 @@ namespace RaltaDexInstaller
         {
             base.Install(stateSaver);
 
-            CreatSettingInRegistry();
+            CreateSettingsInRegistry();
 
             try
             {
-                RegistryOrUnRegistry("");
+                RegisterOrUnregister("");
                
-                string pathico = System.IO.Path.Combine(ReadFullPathBHSigh(), @"Ico\RaltaDex.ico");
-                FileAssociation.Associate(".sign", "\"" + pathico + "\"");
+                string iconPath = System.IO.Path.Combine(ReadFullPathRaltaDex(), @"Ico\RaltaDex.ico");
+                FileAssociation.Associate(".sign", "\"" + iconPath + "\"");
                 // Notify the shell that files associations changed.
                 FileAssociation.SHChangeNotify(SHCNE_ASSOCCHANGED, SHCNF_IDLIST, IntPtr.Zero, IntPtr.Zero);
             }
@@ -110,7 +110,7 @@ namespace RaltaDexInstaller
 
             try
             {
-                RegistryOrUnRegistry("/u");
+                RegisterOrUnregister("/u");
                 FileAssociation.Remove();
             }
             catch (Exception)
