@@ -24,10 +24,10 @@ namespace EDSWorker
             this.dataSet = dataSet;
             this.settings = settings;
             this.fileEDS = fileEDS;
-            InitialLogs();
+            InitializeLogs();
         }
 
-        private void InitialLogs()
+        private void InitializeLogs()
         {
             loggerError = settings.InitializationLogsError();
             loggerJob = settings.InitialisationLogsJob();
@@ -35,17 +35,17 @@ namespace EDSWorker
 
         private string GetSerialNumber(string certificate)
         {
-            byte[] RawData = System.Convert.FromBase64String(certificate);
-            X509Certificate2 PublicKey = new X509Certificate2(RawData);
-            return PublicKey.GetSerialNumberString();
+            byte[] rawData = System.Convert.FromBase64String(certificate);
+            X509Certificate2 cert = new X509Certificate2(rawData);
+            return cert.GetSerialNumberString();
         }
 
         private string GetNameUser(string certificate)
         {
-            byte[] RawData = System.Convert.FromBase64String(certificate);
-            X509Certificate2 PublicKey = new X509Certificate2(RawData);
+            byte[] rawData = System.Convert.FromBase64String(certificate);
+            X509Certificate2 cert = new X509Certificate2(rawData);
             
-            Dictionary<string, string> DN = ParserCertificate.ParserCertificate.ParseCertificateSubject(PublicKey.Subject);
+            Dictionary<string, string> DN = ParserCertificate.ParserCertificate.ParseCertificateSubject(cert.Subject);
 
             string NameUser = "";
             DN.TryGetValue("CN", out NameUser);
@@ -60,7 +60,7 @@ namespace EDSWorker
 
         public DataSet GetDataSign(out string state)
         {
-            state = GetDataSign_();
+            state = ReadDataSign();
             if (dataSet != null){
                 CreateRelations();
             }
@@ -72,7 +72,7 @@ namespace EDSWorker
             return Save(out error);
         }
 
-        private string GetDataSign_()
+        private string ReadDataSign()
         {
             string state = null;
             try
@@ -80,17 +80,15 @@ namespace EDSWorker
                 XmlDocument xmlDocument = new XmlDocument();
                 xmlDocument.XmlResolver = null;
                 xmlDocument.Load(fileEDS);
-                XmlNodeList list_elements = xmlDocument.GetElementsByTagName("RaltaDex");
+                XmlNodeList rootElements = xmlDocument.GetElementsByTagName("RaltaDex");
 
-                foreach (XmlNode node in list_elements[0].ChildNodes)
+                foreach (XmlNode node in rootElements[0].ChildNodes)
                 {
                     if (node.Name == "Files")
                     {
                         int i = 1;
                         foreach (XmlNode file in node.ChildNodes)
                         {
-                            DataRow row = dataSet.Tables["ListFiles"].NewRow();
-                            row["FileName"] = file.InnerText;
                             dataSet.Tables["ListFiles"].Rows.Add(i.ToString(), file.InnerText);
                             i++;
                         }
