@@ -69,13 +69,13 @@ namespace RaltaDex
 
                     //проверка(серт-актуальность сброса,ньюсерт-пароль от хранилища)
 
-                    using (CreationEDSForm overallCreationEDSForm = new CreationEDSForm(settings, myOptions, myLogs))
+                    using (CreationEDSForm creationEDSForm = new CreationEDSForm(settings, myOptions, myLogs))
                     {
-                        overallCreationEDSForm.Owner = this;
+                        creationEDSForm.Owner = this;
                         System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.Arrow;
                         this.Hide();
-                        if (!overallCreationEDSForm.ExitBeforeLoadForm)
-                            overallCreationEDSForm.ShowDialog();
+                        if (!creationEDSForm.ExitBeforeLoadForm)
+                            creationEDSForm.ShowDialog();
                     }
                 }
                 else

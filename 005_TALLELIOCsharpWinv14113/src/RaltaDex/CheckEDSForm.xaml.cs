@@ -97,8 +97,7 @@ namespace RaltaDex
             Dictionary<int, string> _dicPathCert = myOptions.dicPathCert;
             if (_dicPathCert == null)
             {
-                var _ret = rowUser["Certificate"].ToString();
-                return _ret;
+                return rowUser["Certificate"].ToString();
             }
 
             // Если вышестоящее - существует            
@@ -112,8 +111,7 @@ namespace RaltaDex
 
             // Если такого исключения нету
             {
-                var _ret = rowUser["Certificate"].ToString();
-                return _ret;
+                return rowUser["Certificate"].ToString();
             }
         }
 

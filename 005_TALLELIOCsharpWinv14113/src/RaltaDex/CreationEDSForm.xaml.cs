@@ -146,7 +146,7 @@ namespace RaltaDex
             return list.ToArray();
         }
 
-        private string[] ReadCheckFilesWitnTreeView()
+        private string[] ReadCheckFilesWithTreeView()
         {
             return MyTreeView.ReadCheckFiles();
         }
@@ -177,10 +177,10 @@ namespace RaltaDex
         /// </summary>
         private void BinaryReaderList()
         {
-            string Path = myOptions.PathWorkCatalog + "\\";
+            string workCatalog = myOptions.PathWorkCatalog + "\\";
             foreach (string item in ListFiles)
             {
-                string pathforfile = System.IO.Path.Combine(Path, item);
+                string pathforfile = System.IO.Path.Combine(workCatalog, item);
                 FileStream fs = new FileStream(pathforfile, FileMode.Open, FileAccess.Read);
                 BinaryReader reader = new BinaryReader(fs);
 
@@ -223,10 +223,10 @@ namespace RaltaDex
             int numberFile = 1;//номер в списке файлов
             //получить необходимые данные из сертификата
 
-            string serialNumer = MyCertificateWork.GetSerialNumberCertificate(myOptions.CertPathNKI);
+            string serialNumber = MyCertificateWork.GetSerialNumberCertificate(myOptions.CertPathNKI);
             string owner = MyCertificateWork.GetNameUserCertificate(myOptions.CertPathNKI);
 
-            byte[] sertificate = System.IO.File.ReadAllBytes(pathCertificate);
+            byte[] certificate = System.IO.File.ReadAllBytes(pathCertificate);
             WriteMessageInLogJob("Начала процедуры подписывания файлов Имя пользователя: " + owner);
             if (dataSetRead != null)
             {
@@ -262,7 +262,7 @@ namespace RaltaDex
                         byte[] sign = signer.Done();
                         string signString = MyConverter.BytesToString(sign);
                         //добавляем данные в следующую строку под тегом user.
-                        DataSet2.UsersRow users1Row = ds.Users.AddUsersRow("", serialNumer, owner, Convert.ToBase64String(sertificate), dateSign, signString,"",false);
+                        DataSet2.UsersRow userRow = ds.Users.AddUsersRow("", serialNumber, owner, Convert.ToBase64String(certificate), dateSign, signString,"",false);
                         myprogBar.Start(GetIteration(ListFiles));//определяет количество подписываемых файлов
 
                         Dispatcher.Invoke(DispatcherPriority.Normal, new ThreadStart(()=>{
@@ -297,7 +297,7 @@ namespace RaltaDex
                             AddInfoAboutProcessCreateEDS(numberFile, "Подпись файла " + System.IO.Path.GetFileName(pathFile) + ": " + fileResult);
                             stringResultAllFile += stringResult + fileResult;
                             //добавляем данные о файле
-                            ds.Files.AddFilesRow(serialNumer, pathFile.Substring(myOptions.PathWorkCatalog.Length),
+                            ds.Files.AddFilesRow(serialNumber, pathFile.Substring(myOptions.PathWorkCatalog.Length),
                                 stringResult,
                                 fileResult);
 
@@ -310,13 +310,13 @@ namespace RaltaDex
                             numberFile += 1;
                         }
                         //подписываем все данные - файлы и их подпись,сертификат
-                        fineshed = true;
+                        finished = true;
                         stringResultAllFile += signString;
                         signer.Add(MyConverter.StringToBytes(stringResultAllFile));
                         string sSignGeneral = MyConverter.BytesToString(signer.Done());
 
                         WriteMessageInLogJob("Выработка общей ЭЦП");
-                        users1Row.SignGeneral = sSignGeneral;//Общая подпись
+                        userRow.SignGeneral = sSignGeneral;//Общая подпись
                         ds.AcceptChanges();
                         myprogBar.Finish();
 
@@ -326,7 +326,7 @@ namespace RaltaDex
             }
         }
         #region Action
-        bool fineshed;
+        bool finished;
         /// <summary>
         /// Обработчик события закрытия формы
         /// </summary>
@@ -342,7 +342,7 @@ namespace RaltaDex
             try
             {
                 manualResetEvent.Reset();
-                if (!fineshed)
+                if (!finished)
                 {
                     if (MessageBox.Show("Вы хотите отменить операцию выработки ЭЦП?", "Запрос!", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                     {
@@ -450,7 +450,7 @@ namespace RaltaDex
         private void bgw_DoWork(object sender, DoWorkEventArgs e)
         {
             AddInfoAboutProcessCreateEDS(0, "Формирование списка файлов");
-            ListFiles = myOptions.indexOperation == 0 ? ReadCheckFilesWitnTreeView() : ReadFileWithDataSet();//Сформировать список файлов на подпсиь
+            ListFiles = myOptions.indexOperation == 0 ? ReadCheckFilesWithTreeView() : ReadFileWithDataSet();//Сформировать список файлов на подпсиь
             BinaryReaderList();//список BinaryReader
 
             CreateEds();
@@ -483,7 +483,7 @@ namespace RaltaDex
                 {
                     MessageBox.Show(e.Error.Message + ".\n Дальнейшее выполнение операции подписывания файлов не возможно.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
                     WriteMessageInLogError(e.Error.Message);
-                    fineshed = true;
+                    finished = true;
                 }
 
                 btCancel.Content = "Закрыть";

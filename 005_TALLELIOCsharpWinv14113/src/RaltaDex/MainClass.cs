@@ -12,7 +12,7 @@ namespace RaltaDex
     public class MainClass
     {
         private static BHSettings.BHSettings settings;
-        private static Mutex m;
+        private static Mutex mutex;
 
         /// <summary>
         /// Создайт реестр для хранения настроек , если он не существует
@@ -29,11 +29,11 @@ namespace RaltaDex
         {
             List<string> listFiles = new List<string>();
 
-            bool Iow;
+            bool createdNew;
 
-            m = new Mutex(true, "RaltaDex", out Iow);
+            mutex = new Mutex(true, "RaltaDex", out createdNew);
 
-            if (Iow)
+            if (createdNew)
             {
                 try
                 {

@@ -34,7 +34,7 @@ namespace RaltaDex
         private BHSettings.BHSettings settings;
         private bool autostart;
         private MyLogs myLogs;
-        private EnabledCancelSave enabledCanselSave;
+        private EnabledCancelSave enabledCancelSave;
         private MyCheckClass myCheckClass;
         private MyOptions myOptions;
         private OperationStartSystem operationStartSystem;
@@ -61,10 +61,10 @@ namespace RaltaDex
                 this.operationStartSystem = operationStartSystem;
                 fileList = new List<string>();
                 myLogs = new MyLogs(settings);
-                enabledCanselSave = new EnabledCancelSave();
-                btCancel.DataContext = enabledCanselSave;
+                enabledCancelSave = new EnabledCancelSave();
+                btCancel.DataContext = enabledCancelSave;
                 tbNewSign_PathSaveResultSign.Text = this.fileEDSContextMenu;
-                myOptions = new MyOptions(settings, enabledCanselSave);
+                myOptions = new MyOptions(settings, enabledCancelSave);
                 myCheckClass = new MyCheckClass(myOptions);
                 myOptions.LoadSettings();
                 this.DataContext = myOptions;
@@ -756,7 +756,7 @@ namespace RaltaDex
         {
             try
             {
-                tbNewSign_PathSaveResultSign.Text = FileAddExtentionSign(tbNewSign_PathSaveResultSign.Text);
+                tbNewSign_PathSaveResultSign.Text = FileAddExtensionSign(tbNewSign_PathSaveResultSign.Text);
                 // INITIALISATION LOGS
                 if (!CheckLogs())
                     return;
@@ -766,7 +766,7 @@ namespace RaltaDex
                     MessageBox.Show("Необходимо заполнить форму.", "Внимание", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
-                myOptions.PathSaveResultSign = FileAddExtentionSign(tbNewSign_PathSaveResultSign.Text);
+                myOptions.PathSaveResultSign = FileAddExtensionSign(tbNewSign_PathSaveResultSign.Text);
                 myOptions.PathWorkCatalog = tbNewSign_PathWorkCatalog.Text;
                 // CHECK SELECTED FILES
                 if (!MyTreeView.CheckChooseFiles())
@@ -906,7 +906,7 @@ namespace RaltaDex
 
         }
 
-        private string FileAddExtentionSign(string fileName)
+        private string FileAddExtensionSign(string fileName)
         {
             string extension = System.IO.Path.GetExtension(fileName);
             if (extension != ".sign")
@@ -1777,7 +1777,7 @@ namespace RaltaDex
         /// <summary>
         /// Initilization BackgroundWorkers MyThreadWork->CheckCertificate
         /// </summary>
-        private void InitializeBWFOrCheckCertificate()
+        private void InitializeBWForCheckCertificate()
         {
             workerCheckCertificate = new BackgroundWorker();
             workerCheckCertificate.RunWorkerCompleted += new RunWorkerCompletedEventHandler(workerCheckCertificate_RunWorkerCompleted);
@@ -1841,7 +1841,7 @@ namespace RaltaDex
                 if (!CheckLogs())
                     return;
                 // INITIALISATION BACKGROUND WORKER
-                InitializeBWFOrCheckCertificate();
+                InitializeBWForCheckCertificate();
                 string pathcert = tbCheckCertificate_PathForCheckCertificate.Text;
                 string state;
                 // CHECK EXISTS CERTIFICATE
@@ -1972,7 +1972,7 @@ namespace RaltaDex
         {
             if (tabItemSettings.IsSelected)
             {
-                enabledCanselSave.Enabled = true;
+                enabledCancelSave.Enabled = true;
                 btSettings_SaveSettings.IsEnabled = true;
             }
         }
@@ -1984,7 +1984,7 @@ namespace RaltaDex
         {
             if (tabItemSettings.IsSelected)
             {
-                enabledCanselSave.Enabled = true;
+                enabledCancelSave.Enabled = true;
                 btSettings_SaveSettings.IsEnabled = true;
             }
         }
@@ -2000,7 +2000,7 @@ namespace RaltaDex
                 tbSettings_PathRSC.GetBindingExpression(TextBox.TextProperty).UpdateSource();
                 if (tabItemSettings.IsSelected)
                 {
-                    enabledCanselSave.Enabled = true;
+                    enabledCancelSave.Enabled = true;
                     btSettings_SaveSettings.IsEnabled = true;
                 }
             }
@@ -2020,7 +2020,7 @@ namespace RaltaDex
 
             if (tabItemSettings.IsSelected)
             {
-                enabledCanselSave.Enabled = true;
+                enabledCancelSave.Enabled = true;
                 btSettings_SaveSettings.IsEnabled = true;
             }
         }
@@ -2032,7 +2032,7 @@ namespace RaltaDex
         {
             if (tabItemSettings.IsSelected)
             {
-                enabledCanselSave.Enabled = true;
+                enabledCancelSave.Enabled = true;
                 btSettings_SaveSettings.IsEnabled = true;
             }
         }
@@ -2044,7 +2044,7 @@ namespace RaltaDex
         {
             if (tabItemSettings.IsSelected)
             {
-                enabledCanselSave.Enabled = true;
+                enabledCancelSave.Enabled = true;
                 btSettings_SaveSettings.IsEnabled = true;
             }
         }
@@ -2098,7 +2098,7 @@ namespace RaltaDex
                 tbSettings_PathLogsWork.GetBindingExpression(TextBox.TextProperty).UpdateSource();
                 if (tabItemSettings.IsSelected)
                 {
-                    enabledCanselSave.Enabled = true;
+                    enabledCancelSave.Enabled = true;
                     btSettings_SaveSettings.IsEnabled = true;
                 }
             }
@@ -2121,7 +2121,7 @@ namespace RaltaDex
                 tbSettings_PathLogsError.GetBindingExpression(TextBox.TextProperty).UpdateSource();
                 if (tabItemSettings.IsSelected)
                 {
-                    enabledCanselSave.Enabled = true;
+                    enabledCancelSave.Enabled = true;
                     btSettings_SaveSettings.IsEnabled = true;
                 }
             }
@@ -2257,7 +2257,7 @@ namespace RaltaDex
                 MyOriginalPathSettings.SetOriginPath(tbSettings_PathCertificateCA.Text, (bool)cbRSC.IsChecked, tbSettings_PathRSC.Text, tbSettings_PathCRL.Text, tbSettings_PathLogsError.Text, tbSettings_PathLogsWork.Text, (bool)cbPathLogsError.IsChecked, (bool)cbPathLogsJob.IsChecked);
 
                 MessageBox.Show("Изменения были успешно сохранены.", "Внимание", MessageBoxButton.OK, MessageBoxImage.Information);
-                enabledCanselSave.Enabled = false;
+                enabledCancelSave.Enabled = false;
                 btSettings_SaveSettings.IsEnabled = false;
                     
             }
@@ -2306,7 +2306,7 @@ namespace RaltaDex
 
         private void SaveSettingsExitForm()
         {
-            if (enabledCanselSave.Enabled)
+            if (enabledCancelSave.Enabled)
             {
                 if (MessageBox.Show("Сохранить настройки?", "Внимание", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
                 {
@@ -2316,7 +2316,7 @@ namespace RaltaDex
                 {
                     MyOriginalPathSettings.GetOriginPath(ref this.tbSettings_PathCertificateCA, ref this.cbRSC, ref this.tbSettings_PathRSC, ref this.tbSettings_PathCRL, ref this.tbSettings_PathLogsError, ref this.tbSettings_PathLogsWork, ref this.cbPathLogsError, ref this.cbPathLogsJob);
                 }
-                enabledCanselSave.Enabled = false;
+                enabledCancelSave.Enabled = false;
                 btSettings_SaveSettings.IsEnabled = false;
             }
         }

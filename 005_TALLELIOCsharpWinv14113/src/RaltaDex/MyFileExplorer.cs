@@ -7,7 +7,7 @@ namespace RaltaDex
 {
     public class MyFileExplorer
     {
-        private List<string> masCheckFiles = new List<string>();
+        private List<string> checkedFiles = new List<string>();
      
         private TreeNode rootTreeNode;
 
@@ -115,7 +115,7 @@ namespace RaltaDex
                         {
                             // Добавляем в массив МасCheckFiles(строка "D:\В\А\Фывава\Фывава\Release\Новый\Новый.v.csv")
                             // получаем путь отностительно корня дерева(в нашем случае относительно MyEDS_Files)
-                            masCheckFiles.Add(Path.GetFullPath(node.FullPath).Substring(rootTreeNode.FullPath.Length));
+                            checkedFiles.Add(Path.GetFullPath(node.FullPath).Substring(rootTreeNode.FullPath.Length));
                         }
                         else if (node.Nodes.Count == 0)
                         {
@@ -145,14 +145,14 @@ namespace RaltaDex
             {
                 if (vTrn.Checked)
                 {
-                    _CheckChooseFiles = true;
+                    HasChosenFiles = true;
                 }
                 
                 CheckChooseFiles(vTrn);
             }
         }
 
-        public bool _CheckChooseFiles
+        public bool HasChosenFiles
         {
             get
             {
@@ -165,16 +165,16 @@ namespace RaltaDex
         }
 
 
-        public string[] MassivCheckFiles
+        public string[] CheckedFiles
         {
             get
             {
-                return masCheckFiles.ToArray();
+                return checkedFiles.ToArray();
             }
             set
             {
                 // Сбрасываем список файлов
-                masCheckFiles = new List<string>();
+                checkedFiles = new List<string>();
             }
         }
 
@@ -192,7 +192,7 @@ namespace RaltaDex
                 FileInfo[] fileInfos = directory.GetFiles();
                 foreach (FileInfo fileInfo in fileInfos)
                 {
-                    this.masCheckFiles.Add(fileInfo.FullName.Substring(this.rootTreeNode.FullPath.Length));
+                    this.checkedFiles.Add(fileInfo.FullName.Substring(this.rootTreeNode.FullPath.Length));
                 }
                 DirectoryInfo[] directoryInfos = directory.GetDirectories();
                 foreach (DirectoryInfo directoryInfo in directoryInfos)

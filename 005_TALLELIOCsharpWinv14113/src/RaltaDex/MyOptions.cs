@@ -89,8 +89,8 @@ namespace RaltaDex
           
 
            
-            var openKey2 = Registry.LocalMachine.OpenSubKey(@"Software\Melnotro Group\RaltaDex");
-            this.PathRaltaDex = Convert.ToString(openKey2?.GetValue("FullPathRaltaDex"));     
+            var key = Registry.LocalMachine.OpenSubKey(@"Software\Melnotro Group\RaltaDex");
+            this.PathRaltaDex = Convert.ToString(key?.GetValue("FullPathRaltaDex"));     
   
         }
         public string PathSaveResultSign { get; set; }

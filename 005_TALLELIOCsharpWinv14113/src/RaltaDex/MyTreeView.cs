@@ -21,9 +21,9 @@ namespace RaltaDex
 
         public static bool CheckChooseFiles()
         {
-            myFileExplorer._CheckChooseFiles = false;
+            myFileExplorer.HasChosenFiles = false;
             myFileExplorer.CheckChooseFiles(myFileExplorer.GetRootTreeNode());
-            return myFileExplorer._CheckChooseFiles;
+            return myFileExplorer.HasChosenFiles;
         }
 
 
@@ -43,11 +43,11 @@ namespace RaltaDex
         public static string[] ReadCheckFiles()
         {
            
-            myFileExplorer.MassivCheckFiles = null;
+            myFileExplorer.CheckedFiles = null;
          
             
             myFileExplorer.ReadCheckAllChildrenFiles(myFileExplorer.GetRootTreeNode());
-            return myFileExplorer.MassivCheckFiles;
+            return myFileExplorer.CheckedFiles;
             
            
         }
