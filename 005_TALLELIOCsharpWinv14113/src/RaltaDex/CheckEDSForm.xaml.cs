@@ -220,9 +220,9 @@ namespace RaltaDex
                 GetCertificateKeys(cert);
 
                 // Проверяем ЭЦП совокупности имен и данных файлов
-                bool file_sing = CheckGeneralEDS(rowUser, null, valueSignature, certSchemasDir, manualResetEvent);
+                bool file_sign = CheckGeneralEDS(rowUser, null, valueSignature, certSchemasDir, manualResetEvent);
 
-                if (file_sing)
+                if (file_sign)
                     check_count_iteration++;
 
                 int numberRowFile = 1;
@@ -233,11 +233,11 @@ namespace RaltaDex
                     string pathFileCrypt = System.IO.Path.Combine(catalog + @"\", pathFile);
 
                     //---Проверяем существует ли файл если нет ставим соотв. результат в БД---
-                    bool exits_file = CheckExistsFile(pathFileCrypt);
+                    bool exists_file = CheckExistsFile(pathFileCrypt);
                     myLogs.WriteMessageInLogJob("Проверка файла: " + pathFile);
                     myLogs.WriteMessageInLogJob("Проверка на существование файла: " + pathFile);
 
-                    if (!exits_file)
+                    if (!exists_file)
                     {
                         rowFiles["FileExists"] = "Файл не найден";
                         myLogs.WriteMessageInLogJob("Результат проверки: Файл не найден");
@@ -251,12 +251,12 @@ namespace RaltaDex
                     myLogs.WriteMessageInLogJob("Результат проверки: Файл найден");
 
                     #region --Проверяем ЭЦП имени файла--                    
-                    string param_sing = rowFiles["SignName"].ToString();
+                    string param_sign = rowFiles["SignName"].ToString();
                     myLogs.WriteMessageInLogJob("Проверка ЭЦП имени файла");
 
-                    file_sing = CheckFileNameEDS(null, pathFile, param_sing, certSchemasDir, manualResetEvent);
+                    file_sign = CheckFileNameEDS(null, pathFile, param_sign, certSchemasDir, manualResetEvent);
 
-                    if (file_sing)
+                    if (file_sign)
                     {
                         check_count_iteration++;
                         rowFiles["SignNameCheck"] = "Валидна";
@@ -270,12 +270,12 @@ namespace RaltaDex
                     #endregion
 
                     #region --Проверяем ЭЦП файла--
-                    param_sing = rowFiles["SignData"].ToString();
+                    param_sign = rowFiles["SignData"].ToString();
                     myLogs.WriteMessageInLogJob("Проверка ЭЦП файла");
 
-                    file_sing = CheckFileEDS(cmfContext, null, pathFileCrypt, param_sing, certSchemasDir, manualResetEvent);
+                    file_sign = CheckFileEDS(cmfContext, null, pathFileCrypt, param_sign, certSchemasDir, manualResetEvent);
 
-                    if (file_sing)
+                    if (file_sign)
                     {
                         check_count_iteration++;
                         rowFiles["SignDataCheck"] = "Валидна";
@@ -295,11 +295,11 @@ namespace RaltaDex
                 #region --Проверяем ЭЦП даты--
                 myLogs.WriteMessageInLogJob("Проверка ЭЦП даты");
                 string param_dateTime = rowUser["DateTime"].ToString();
-                string param_sing_dateTime = rowUser["DateTimeSign"].ToString();
+                string param_sign_dateTime = rowUser["DateTimeSign"].ToString();
 
-                bool file_sing1 = CheckDateTimeEDS(null, param_dateTime, param_sing_dateTime, certSchemasDir, manualResetEvent);
+                bool file_sign1 = CheckDateTimeEDS(null, param_dateTime, param_sign_dateTime, certSchemasDir, manualResetEvent);
 
-                if (file_sing1)
+                if (file_sign1)
                 {
                     check_count_iteration++;
                     rowUser["DateTimeCheck"] = "Валидна";

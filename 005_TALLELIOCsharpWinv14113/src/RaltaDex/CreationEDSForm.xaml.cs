@@ -78,7 +78,7 @@ namespace RaltaDex
                 else
                 {
                     #region Если работаем с DataSet
-                    if (myOptions.indexOperation != 0)
+                    if (myOptions.indexOperation != (int)OperationAuthentification.Operation.SignFiles)
                     {
                         string serialNumber = MyCertificateWork.GetSerialNumberCertificate(myOptions.CertPathNKI);
                         string pathXML = myOptions.PathSaveResultSign;
@@ -450,7 +450,7 @@ namespace RaltaDex
         private void bgw_DoWork(object sender, DoWorkEventArgs e)
         {
             AddInfoAboutProcessCreateEDS(0, "Формирование списка файлов");
-            ListFiles = myOptions.indexOperation == 0 ? ReadCheckFilesWithTreeView() : ReadFileWithDataSet();//Сформировать список файлов на подпсиь
+            ListFiles = myOptions.indexOperation == (int)OperationAuthentification.Operation.SignFiles ? ReadCheckFilesWithTreeView() : ReadFileWithDataSet();//Сформировать список файлов на подпсиь
             BinaryReaderList();//список BinaryReader
 
             CreateEds();

@@ -8,45 +8,45 @@ namespace RaltaDex
 {
     public static class MyCertificateWork
     {
-        private static bool ShowInfoAboutCheckCertificate(int indexOperation, out string state)
+        private static bool ShowInfoAboutCheckCertificate(int status, out string state)
         {
             bool result = false;
             string str = null;
 
-            switch (indexOperation)
+            switch (status)
             {
-                case 0:
+                case (int)CheckCertStatus.CERT_VALID:
                     result = true;
                     state = "Сертификат валиден.";
                     return result;
-                case 1:
+                case (int)CheckCertStatus.CERT_DATE_INVALID:
                     str = "Дата сертификата пользователя не валидна.";
                     break;
-                case 2:
+                case (int)CheckCertStatus.CERT_SIGN_INVALID:
                     str = "Подпись сертификата пользователя не валидна.";
                     break;
-                case 3:
+                case (int)CheckCertStatus.CERT_CA_DATE_INVALID:
                     str = "Дата сертификата УЦ не валидна.";
                     break;
-                case 4:
+                case (int)CheckCertStatus.CERT_CA_SIGN_INVALID:
                     str = "Подпись сертификата УЦ не валидна.";
                     break;
-                case 5:
+                case (int)CheckCertStatus.CRL_DATE_INVALID:
                     str = "Период действия СОС не валиден.";
                     break;
-                case 6:
+                case (int)CheckCertStatus.CRL_SIGN_INVALID:
                     str = "Подпись СОС не валидна.";
                     break;
-                case 7:
+                case (int)CheckCertStatus.CERT_IN_CRL:
                     str = "Сертификат отозван.";
                     break;
-                case 8:
+                case (int)CheckCertStatus.CSL_DATE_INVALID:
                     str = "Период действия СПС не валиден.";
                     break;
-                case 9:
+                case (int)CheckCertStatus.CSL_SIGN_INVALID:
                     str = "Подпись СПС не валидна.";
                     break;
-                case 10:
+                case (int)CheckCertStatus.CERT_IN_CSL:
                     str = "Сертификат приостановлен.";
                     break;
             }
@@ -81,22 +81,18 @@ namespace RaltaDex
             bool result = false;
             string stateInfo = "";
 
-            string certPathCA = pathCertificateCA;
-            string crl = pathCRL;
-            string certSchemasDirN = certSchemasDir;
-            string rsc = pathRSC;
             try
             {
 
                 if (sign_RSC)
                 {
-                    int pp = CheckCertificate(cert, certPathCA, crl, rsc, certSchemasDirN);
-                    result = ShowInfoAboutCheckCertificate(pp, out stateInfo);
+                    int status = CheckCertificate(cert, pathCertificateCA, pathCRL, pathRSC, certSchemasDir);
+                    result = ShowInfoAboutCheckCertificate(status, out stateInfo);
                 }
                 else
                 {
-                    int pp = CheckCertificate(cert, certPathCA, crl, certSchemasDirN);
-                    result = ShowInfoAboutCheckCertificate(pp, out stateInfo);
+                    int status = CheckCertificate(cert, pathCertificateCA, pathCRL, certSchemasDir);
+                    result = ShowInfoAboutCheckCertificate(status, out stateInfo);
                 }
 
 
