@@ -2465,25 +2465,25 @@ namespace RaltaDex
                 
                 Title = "Электронная цифровая подпись. Версия " + Assembly.GetExecutingAssembly().GetName().Version + ".";
                 System.Windows.Forms.ImageList il = new System.Windows.Forms.ImageList();
-                string farFoldearr = System.IO.Path.Combine(myOptions.PathRaltaDex, @"Ico\Folder.ico");
-                string File = System.IO.Path.Combine(myOptions.PathRaltaDex, @"Ico\File.png");
-                string remove = System.IO.Path.Combine(myOptions.PathRaltaDex, @"Ico\Remove.png");
-                if (System.IO.File.Exists(farFoldearr))
+                string folderIcon = System.IO.Path.Combine(myOptions.PathRaltaDex, @"Ico\Folder.ico");
+                string fileIcon = System.IO.Path.Combine(myOptions.PathRaltaDex, @"Ico\File.png");
+                string removeIcon = System.IO.Path.Combine(myOptions.PathRaltaDex, @"Ico\Remove.png");
+                if (System.IO.File.Exists(folderIcon))
                 {
-                    il.Images.Add(Image.FromFile(farFoldearr));
-                    il.Images.Add(Image.FromFile(File));
-                    il.Images.Add(Image.FromFile(remove));
+                    il.Images.Add(Image.FromFile(folderIcon));
+                    il.Images.Add(Image.FromFile(fileIcon));
+                    il.Images.Add(Image.FromFile(removeIcon));
                 }
                 else
                 {
-                    string farFoldearr1 = System.IO.Path.Combine(Environment.CurrentDirectory , @"Ico\Folder.ico");
-                    string File1 = System.IO.Path.Combine(Environment.CurrentDirectory, @"Ico\File.png");
-                    string remove1 = System.IO.Path.Combine(Environment.CurrentDirectory, @"Ico\Remove.png");
-                    if (System.IO.File.Exists(farFoldearr1))
+                    string localFolderIcon = System.IO.Path.Combine(Environment.CurrentDirectory , @"Ico\Folder.ico");
+                    string localFileIcon = System.IO.Path.Combine(Environment.CurrentDirectory, @"Ico\File.png");
+                    string localRemoveIcon = System.IO.Path.Combine(Environment.CurrentDirectory, @"Ico\Remove.png");
+                    if (System.IO.File.Exists(localFolderIcon))
                     {
-                        il.Images.Add(Image.FromFile(farFoldearr1));
-                        il.Images.Add(Image.FromFile(File1));
-                        il.Images.Add(Image.FromFile(remove1));
+                        il.Images.Add(Image.FromFile(localFolderIcon));
+                        il.Images.Add(Image.FromFile(localFileIcon));
+                        il.Images.Add(Image.FromFile(localRemoveIcon));
                     }
                 }
                 this.trViewSelectFilesAndFolder.ImageList = il;
