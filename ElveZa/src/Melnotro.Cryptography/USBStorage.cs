@@ -126,12 +126,7 @@ namespace Melnotro.Cryptography
                 throw new Exception("Импорт криптоконтейнера: указан неверный контекст библиотеки CMF.");
             }
 
-            using (SOLVIZAHash hash = new SOLVIZAHash(this.ev))
-            {
-                hash.Add(ContainerPath, ref stopStream);
-                hash.Done();
-                containerHash = hash.ToString();
-            }
+            containerHash = ContainerFileHash(ref stopStream);
 
             try
             {
@@ -172,19 +167,12 @@ namespace Melnotro.Cryptography
             }
 
             //проверка целостности контейнера через хэширование файла
-            using (SOLVIZAHash hash = new SOLVIZAHash(this.ev))
+            string fileHash = ContainerFileHash(ref stopStream);
+            if (!SOLVIZAHash.Check(containerHash, fileHash))
             {
-                hash.Add(ContainerPath, ref stopStream);
-                hash.Done();
-                if (!SOLVIZAHash.Check(containerHash, hash.ToString()))
-                {
-                    throw new Exception("Неверный носитель ключевой информации.");
-                }
-                else
-                {
-                    containerHash = hash.ToString();
-                }
+                throw new Exception("Неверный носитель ключевой информации.");
             }
+            containerHash = fileHash;
 
             try
             {
@@ -198,16 +186,25 @@ namespace Melnotro.Cryptography
                     throw new Exception(string.Format("Ошибка экспорта криптоконтейнера ({0}).", result.ToString()));
                 }
                 // хэш записанного контейнера для следующей проверки целостности
-                using (SOLVIZAHash hash = new SOLVIZAHash(this.ev))
-                {
-                    hash.Add(ContainerPath, ref stopStream);
-                    hash.Done();
-                    containerHash = hash.ToString();
-                }
+                containerHash = ContainerFileHash(ref stopStream);
             }
             catch (CALDANIX.BHMCMFException ex)
             {
                 throw new Exception(string.Format("Ошибка библиотеки BHMCMF ({0}).", ex.BHMCMFResult));
+            }
+        }
+
+        /// <summary>
+        /// Хэш-значение файла криптоконтейнера.
+        /// </summary>
+        /// <param name="stopStream">Возможность досрочного прервать поток хэширования.</param>
+        private string ContainerFileHash(ref bool stopStream)
+        {
+            using (SOLVIZAHash hash = new SOLVIZAHash(this.ev))
+            {
+                hash.Add(ContainerPath, ref stopStream);
+                hash.Done();
+                return hash.ToString();
             }
         }
 
